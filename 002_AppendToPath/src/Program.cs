@@ -1,0 +1,29 @@
+using System;
+using System.Linq;
+
+namespace AppendToPath {
+    class Program {
+        static void Main(string[] args) {
+            
+            string dirtocheck = args[0];
+
+            string x = Environment.GetEnvironmentVariable("PATH");
+
+            string name = "PATH";
+
+            string value = x + ";" + dirtocheck;
+
+            EnvironmentVariableTarget scope = EnvironmentVariableTarget.Machine;
+            
+            // A plain substring test, so any longer entry containing this text also counts as
+            // present and nothing is written.
+            if (!x.Contains(dirtocheck))
+            {
+                // Writing machine scope requires administrator rights.
+                Environment.SetEnvironmentVariable(name, value, scope);
+            }
+            
+
+        }
+    }
+}
