@@ -12,7 +12,7 @@ namespace lanvaTro2Service
     /// there are options to read from the whole document, a subsection of this document and from 
     /// a node/element or attribute as supplied.
     /// </summary>
-    internal static class ConfigurationFileReader
+    public static class ConfigurationFileReader
     {
         /// <summary>
         /// Takes the XML string and returns it as an XML Document

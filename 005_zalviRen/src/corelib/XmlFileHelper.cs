@@ -639,7 +639,7 @@ namespace corelib
                 }
             }
             if (bThrowError && parentSearchNode == null)
-                throw new Exception("Missing XML node: " + sName);
+                throw new XmlException("Missing XML node: " + sName);
             return parentSearchNode as XmlElement;
         }
 
@@ -700,7 +700,7 @@ namespace corelib
                 }
             }
             if (bThrowError && parentSearchNode == null)
-                throw new Exception("Missing XML node: " + sName);
+                throw new XmlException("Missing XML node: " + sName);
             return parentSearchNode as XmlElement;
         }
 
