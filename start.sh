@@ -32,6 +32,8 @@ reg_set() {
 
 seed_registry() {
     :
+    # The site's demo mode (?demo=true) reads its install folder here and looks in its config/ folder.
+    reg_set 'SOFTWARE\findIT S2' "" "$ROOT/009_lanvaTro2Service/src/lanvaTro2Site"
 }
 
 build() {
@@ -42,8 +44,9 @@ build() {
 # web_app <name> <app folder> <port>: one fastcgi-mono-server4 and one nginx server block.
 web_app() {
     local name=$1 dir=$2 port=$3 fcgi=$(( $3 + 1000 ))
-    fastcgi-mono-server4 /applications=/:"$dir"/ /socket=tcp:127.0.0.1:$fcgi \
-        /logfile="$RUN/$name.fcgi.log" >"$RUN/$name.out" 2>&1 &
+    # Started in the app folder, so paths in its Web.config are relative to it.
+    (cd "$dir" && exec fastcgi-mono-server4 /applications=/:"$dir"/ /socket=tcp:127.0.0.1:$fcgi \
+        /logfile="$RUN/$name.fcgi.log" >"$RUN/$name.out" 2>&1) &
     echo $! >> "$RUN/pids"
     echo "  $name: PID $! http://127.0.0.1:$port/"
     cat >> "$RUN/nginx.conf" <<CONF
@@ -67,6 +70,7 @@ start_web() {
     printf 'pid %s/nginx.pid;\nerror_log %s/nginx.error.log;\nevents {}\nhttp {\n  access_log off;\n  client_body_temp_path %s;\n' \
         "$RUN" "$RUN" "$RUN" > "$RUN/nginx.conf"
     # Web apps: name, app folder, port.
+    web_app lanvaTro2Site "$ROOT/009_lanvaTro2Service/src/lanvaTro2Site" 53100
     printf '}\n' >> "$RUN/nginx.conf"
     nginx -c "$RUN/nginx.conf"
     echo "  nginx: PID $(cat "$RUN/nginx.pid")"

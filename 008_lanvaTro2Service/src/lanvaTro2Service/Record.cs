@@ -898,6 +898,8 @@ namespace lanvaTro2Service
 			m_getSetFunctions.Add("Town".ToLower()			,new GetSetRecordFunctions(new GetValueFn(GetTown					),new PutValueFn(PutTown					)));
 			m_getSetFunctions.Add("Region".ToLower()		,new GetSetRecordFunctions(new GetValueFn(GetRegion					),new PutValueFn(PutRegion					)));
 			m_getSetFunctions.Add("Postcode".ToLower()		,new GetSetRecordFunctions(new GetValueFn(GetPostcode				),new PutValueFn(PutPostcode				)));
+			// The web site's US ZIP box sends its value as "Zip": it is the postcode.
+			m_getSetFunctions.Add("Zip".ToLower()			,new GetSetRecordFunctions(new GetValueFn(GetPostcode				),new PutValueFn(PutPostcode				)));
 			m_getSetFunctions.Add("Country".ToLower()		,new GetSetRecordFunctions(new GetValueFn(GetCountry				),new PutValueFn(PutCountry					)));
 			m_getSetFunctions.Add("Telephone".ToLower()		,new GetSetRecordFunctions(new GetValueFn(GetTelephone				),new PutValueFn(PutTelephone				)));
 			m_getSetFunctions.Add("Fax".ToLower()			,new GetSetRecordFunctions(new GetValueFn(GetFax					),new PutValueFn(PutFax						)));

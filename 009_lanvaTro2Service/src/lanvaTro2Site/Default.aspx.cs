@@ -158,7 +158,7 @@ namespace lanvaTro2Site
                                   FIWFormProcessor.AddressingServiceSettingsClass.AddressingServiceTypes.US)
                         {
                             RunUSAjaxAddressing(postbackControl, ref LiveAddressReturn);
-                            processor.Process(LiveAddressReturn);
+                            processor.Process("search", LiveAddressReturn);
                             m_formProcessed = true;
                         }
                     }
@@ -354,11 +354,9 @@ namespace lanvaTro2Site
                 string returnstate = "Region:";
                 string returndpv = GetDPV(zipcode, address1, city, state);
                 // The reply is '$'-separated with the ZIP at index 0, city at 2 and state at 3.
-                // Only values the user left blank are filled. The check is Length > 1, so a reply
-                // with two or three tokens that needs city or state would throw IndexOutOfRange
-                // here.
+                // Only values the user left blank are filled.
                 string[] tokensdpv = returndpv.Split(new char[] { '$' });
-                if (tokensdpv.Length > 1)
+                if (tokensdpv.Length > 3)
                 {
                     if (string.IsNullOrEmpty(zipcode)) returnpostcode += tokensdpv[0];
                     if (string.IsNullOrEmpty(city)) returncity += tokensdpv[2];
@@ -687,7 +685,7 @@ namespace lanvaTro2Site
                             m_confirmContainer.Show(fullname, organisation);
                         }
                         break;
-                    case FIWButton.ButtonTypes.ValidateAddress:
+                    case FIWButton.ButtonTypes.AddressLookup:
                         {
                             SetWarning(string.Empty);
                             switch (processor.AddressingServiceSettings.AddressingServiceType)
@@ -812,7 +810,7 @@ namespace lanvaTro2Site
         /// <summary>
         /// TextChanged handler for auto-postback boxes. It relies on m_postBackControl set in
         /// Page_Load, and skips the work when Page_Load already processed the form. The US lookup
-        /// result is passed to Process as its argument.
+        /// result is passed to the search as its address values.
         /// </summary>
         protected void FIWText_Changed(object sender, EventArgs e)
         {
@@ -832,7 +830,7 @@ namespace lanvaTro2Site
                     if (postbackControl.LiveMatching &&!m_formProcessed)
                     {
                         SetWarning(string.Empty);
-                        processor.Process(normalizedAddress);
+                        processor.Process("search", normalizedAddress);
                         m_formProcessed = true;
                     }
                 }
