@@ -6,7 +6,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.Services;
 
-using ControlConfiguration;
+using static zalviRen.ControlConfiguration;
 
 namespace zalviRen
 {
