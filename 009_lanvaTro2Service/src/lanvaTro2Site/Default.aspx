@@ -14,6 +14,9 @@
         .buttonsOutputDelete { margin-left: 250px; }
         .clear { clear: both; }
         .customTab { border: 1px solid #ccc; padding: 4px; }
+        .ajax__tab_header > span { display: inline-block; padding: 3px 10px; margin-right: 2px; border: 1px solid #ccc; background: #eee; cursor: pointer; }
+        .ajax__tab_header > span.ajax__tab_active { background: #fff; font-weight: bold; }
+        .ajax__tab_header a { text-decoration: none; }
         .relevancelow, .relevancemed, .relevancehigh { display: inline-block; width: 3px; height: 10px; margin-right: 1px; }
         .relevancelow { background: #e68a00; } .relevancemed { background: #e6e600; } .relevancehigh { background: #00bb00; }
         .parentConfirm .overlay { position: fixed; top: 0; left: 0; width: 100%; height: 100%; background: #000; opacity: 0.3; }
@@ -111,6 +114,7 @@
         // A new flat or premise is being typed: drop the verified mark, the warnings and the transferred lookup values.
         function resetAll() {
             resetVerified();
+            showAmbiguities('');
             var inputs = document.getElementsByTagName('input');
             for (var i = 0; i < inputs.length; i++) {
                 if (inputs[i].id.indexOf('FIWAddressTransferField') === 0) inputs[i].value = '';
@@ -123,6 +127,7 @@
             if (deferred(AddResultsCountToTabs, arguments)) return;
             var tab = byId('__tab_TabControl_tabPanel' + index);
             if (!tab) return;
+            tab = tab.getElementsByTagName('a')[0] || tab;
             var title = tab.getAttribute('data-title');
             if (title === null) { title = tab.innerHTML; tab.setAttribute('data-title', title); }
             tab.innerHTML = title + ' (' + count + ')';
@@ -199,6 +204,7 @@
         // mapping ("FIWTextBoxX$field field#...") says which fields make up each box.
         function TransferAddressFields(country, result, status, matchLevel) {
             if (deferred(TransferAddressFields, arguments)) return;
+            showAmbiguities(result === 'MultipleResultsFound' ? hiddenValue('FIWAddressTransferFieldAmbigList') : '');
             if (result !== 'Success' && result !== 'NeedMoreInfo') return;
             var names = hiddenValue('hfAvailableAddressFields').split(',');
             var levels = hiddenValue('hfMinTransferMatchLevels').split(',');
@@ -227,6 +233,23 @@
                 }
             }
             if (status === 'v' || status === 'c') markVerified();
+        }
+
+        // The ambiguities of a lookup ("key$index$text;...") fill the selector's list; picking one
+        // looks the address up again, refined by that pick ("key$index").
+        function showAmbiguities(list) {
+            var select = byId('dd_ambiguity');
+            if (!select) return;
+            select.options.length = 0;
+            select.style.display = list ? 'inline' : 'none';
+            if (!list) return;
+            select.options.add(new Option('Select an address...', ''));
+            var items = list.split(';');
+            for (var i = 0; i < items.length; i++) {
+                var parts = items[i].split('$');
+                if (parts.length > 2) select.options.add(new Option(parts.slice(2).join('$'), parts[0] + '$' + parts[1]));
+            }
+            select.onchange = function () { if (select.value) byId('btn_AddressingServiceSelector').click(); };
         }
 
         function hideConfirmation(id) {
