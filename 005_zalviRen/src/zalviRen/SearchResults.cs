@@ -58,7 +58,7 @@ namespace zalviRen
                 {
                     foreach (XmlNode node in dataProcessed)
                     {
-                        m_processedInput.Add(lanvaTro2Service.ConfigurationFileReader.GetStringAttributeValue(node, "name"), lanvaTro2Service.ConfigurationFileReader.GetStringAttributeValue(node, "value"));
+                        m_processedInput.Add(lanvaTro2Service.ConfigurationFileReader.GetStringAttributeValue(node, "name"), lanvaTro2Service.Utils.UnescapeString(lanvaTro2Service.ConfigurationFileReader.GetStringAttributeValue(node, "value")));
                     }
                 }
 
@@ -74,7 +74,7 @@ namespace zalviRen
                 else
                 {
                     AssignResults(xDoc.SelectSingleNode("/results"));
-                    m_elapsedTime = xDoc.SelectSingleNode("/results/count").InnerText;
+                    m_elapsedTime = xDoc.SelectSingleNode("/results/elapse").InnerText;
                 }
 
                 m_loadError = null;
