@@ -102,7 +102,7 @@ namespace AjaxControlToolkit
             writer.Write("else if(e.keyCode==13&&sel>=0){pick(sel);e.preventDefault();}else if(e.keyCode==27){l.style.display='none';}});");
             writer.Write("t.addEventListener('keyup',function(e){if([13,27,38,40].indexOf(e.keyCode)>=0)return;clearTimeout(tm);tm=setTimeout(ask,o.interval);});");
             writer.Write("t.addEventListener('blur',function(){setTimeout(function(){l.style.display='none';},150);});");
-            writer.Write("})(document.getElementById({0}),{1});", HttpUtility.JavaScriptStringEncode(targetId, true), o.ToString());
+            writer.Write("}})(document.getElementById({0}),{1});", HttpUtility.JavaScriptStringEncode(targetId, true), o.ToString());
             writer.Write("</script>");
         }
     }
