@@ -32,6 +32,9 @@ reg_set() {
 
 seed_registry() {
     :
+    # US addressing (010): the address engine's data folder (Path) and the TIGER data folder (PATH).
+    reg_set 'SOFTWARE\Wow6432Node\Loqate\Data' Path "$ROOT/stubs/com.loqate/data"
+    reg_set 'SOFTWARE\Wow6432Node\Loqate\Data' PATH "$ROOT/stubs/CSTiger/data"
 }
 
 build() {
@@ -67,6 +70,7 @@ start_web() {
     printf 'pid %s/nginx.pid;\nerror_log %s/nginx.error.log;\nevents {}\nhttp {\n  access_log off;\n  client_body_temp_path %s;\n' \
         "$RUN" "$RUN" "$RUN" > "$RUN/nginx.conf"
     # Web apps: name, app folder, port.
+    web_app USAddressingWebService "$ROOT/010_USAddressingWebService/src/USAddressingWebService" 53103
     printf '}\n' >> "$RUN/nginx.conf"
     nginx -c "$RUN/nginx.conf"
     echo "  nginx: PID $(cat "$RUN/nginx.pid")"

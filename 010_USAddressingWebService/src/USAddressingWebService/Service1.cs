@@ -630,7 +630,7 @@ namespace USAddressingWebService
                         Utils.EscapeString(m_res.getField(0, "SubBuildingNumber").ToUpper())));
                     result.AppendLine(string.Format("<urb value=\"{0}\" />", Utils.EscapeString(m_res.getField(0, "DependentLocality"))));
 
-                    string lastLine = string.Format("{0} {1} {2}",
+                    string lastLine = string.Format("{0}, {1} {2}",
                         m_res.getField(0, "Locality"),
                         m_res.getField(0, "AdministrativeArea"),
                         m_res.getField(0, "PostalCode"));
