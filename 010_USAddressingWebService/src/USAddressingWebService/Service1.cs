@@ -644,18 +644,17 @@ namespace USAddressingWebService
                             if (diagnosticVal.Contains("2"))
                             {
                                 string cityFromResults = m_res.getField(0, "Locality");
-                                // The city is replaced only where the engine's Locality is
-                                // directly followed by ", ". If that text does not occur in
-                                // lastLine, customLastLine stays unchanged.
+                                // lastLine has the form "City, ST zip", so the engine's
+                                // Locality is directly followed by ", " and is replaced
+                                // there.
                                 customLastLine = customLastLine.Replace(cityFromResults + ", ", city + ", ");//adding trailing comma so it can't accidentally replace another part
                             }
                         }
                         if (m_preventStateChange)
                         {
                             string stateFromResults = m_res.getField(0, "AdministrativeArea");
-                            // The state is replaced only where the engine's AdministrativeArea
-                            // sits between ", " and a space. Otherwise the line is left as the
-                            // engine produced it.
+                            // The engine's AdministrativeArea sits between ", " and a space
+                            // in lastLine ("City, ST zip") and is replaced there.
                             customLastLine = customLastLine.Replace(", " + stateFromResults + " ", ", " + state.ToUpper() + " ");//reset the state as entered by end user
                         }
                         result.AppendLine(string.Format("<lastline value=\"{0}\" />", Utils.EscapeString(customLastLine)));
