@@ -34,6 +34,9 @@ seed_registry() {
     :
     # The site's demo mode (?demo=true) reads its install folder here and looks in its config/ folder.
     reg_set 'SOFTWARE\findIT S2' "" "$ROOT/009_lanvaTro2Service/src/lanvaTro2Site"
+    # US addressing (010): the address engine's data folder (Path) and the TIGER data folder (PATH).
+    reg_set 'SOFTWARE\Wow6432Node\Loqate\Data' Path "$ROOT/stubs/com.loqate/data"
+    reg_set 'SOFTWARE\Wow6432Node\Loqate\Data' PATH "$ROOT/stubs/CSTiger/data"
 }
 
 build() {
@@ -71,6 +74,7 @@ start_web() {
         "$RUN" "$RUN" "$RUN" > "$RUN/nginx.conf"
     # Web apps: name, app folder, port.
     web_app lanvaTro2Site "$ROOT/009_lanvaTro2Service/src/lanvaTro2Site" 53100
+    web_app USAddressingWebService "$ROOT/010_USAddressingWebService/src/USAddressingWebService" 53103
     printf '}\n' >> "$RUN/nginx.conf"
     nginx -c "$RUN/nginx.conf"
     echo "  nginx: PID $(cat "$RUN/nginx.pid")"
