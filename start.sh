@@ -32,6 +32,15 @@ reg_set() {
 
 seed_registry() {
     :
+    # IIS configurators (006, 007): the install folder (default value) and features; its
+    # website/ folder holds the four web apps, as the installer lays them out.
+    mkdir -p "$RUN/install/website"
+    for app in 009_lanvaTro2Service/src/lanvaTro2Site 008_lanvaTro2Service/src/lanvaTro2Service \
+               010_USAddressingWebService/src/USAddressingWebService 004_valsaDex/src/valsaDex; do
+        ln -sfn "$ROOT/$app" "$RUN/install/website/$(basename "$app")"
+    done
+    reg_set 'SOFTWARE\findIT S2' "" "$RUN/install"
+    reg_set 'SOFTWARE\findIT S2' Features 'ADDR;PORT=8080'
 }
 
 build() {
@@ -78,6 +87,12 @@ case "$program" in
     AppendToPath)
         build; seed_registry
         exec mono "$ROOT/002_AppendToPath/src/bin/Debug/net48/AppendToPath.exe" "$@" ;;
+    lanvaTro2IIS6Config)
+        need xvfb; build; seed_registry
+        exec xvfb-run -a mono "$ROOT/006_lanvaTro2IIS6Config/src/bin/Debug/net48/lanvaTro2IIS6Config.exe" "$@" ;;
+    lanvaTro2IIS7Config)
+        need xvfb; build; seed_registry
+        exec xvfb-run -a mono "$ROOT/007_lanvaTro2IIS7Config/src/bin/Debug/net48/lanvaTro2IIS7Config.exe" "$@" ;;
     web)
         build; seed_registry
         start_web ;;
