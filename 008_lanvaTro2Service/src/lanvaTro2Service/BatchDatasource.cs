@@ -1,10 +1,6 @@
 using System.Security;
 using System.Xml.XPath;
 using System.Xml.Serialization;
-using lanvaTro2Service.Keys.SynchronizationTypes;
-using lanvaTro2Service.Logging;
-using lanvaTro2Service.ClassExtensions;
-using lanvaTro2Service.Database;
 using core;
 using corelib;
 

@@ -1054,7 +1054,7 @@ namespace lanvaTro2Service
                 }
 
                 // what type of key is this?
-                key.KeyType = keyNode.Name.ToLower() == "exactkey" ? DataSource.Key.KeyTypes.Exact : DataSource.Key.KeyTypes.Normal;
+                key.KeyType = keyNode.Name.ToLower() == "exactkey" ? DataSource.Key.KeyTypes.Exact : DataSource.Key.KeyTypes.Fuzzy;
 
                 // if this is an exact key, set the score to either the minmatchscore value, or the provided exactscore attribute
                 if (key.KeyType == DataSource.Key.KeyTypes.Exact)
@@ -1118,10 +1118,10 @@ namespace lanvaTro2Service
         private static void AssignOutputFilePath()
         {
             // The default (unnamed) value of the registry key is taken as the install folder, and
-            // the output settings are read from config\outputSettings.xml under it. This step runs
+            // the output settings are read from config/outputSettings.xml under it. This step runs
             // even when the main file failed to parse, and it throws if the key is missing.
             RegistryKey lanvaTro2Key = GetlanvaTro2RegistryKey(false);
-            string outputPathConfig = Path.Combine(lanvaTro2Key.GetValue("").ToString(), @"config\outputSettings.xml");
+            string outputPathConfig = Path.Combine(lanvaTro2Key.GetValue("").ToString(), "config", "outputSettings.xml");
 
             XmlDocument outputPath = ConfigurationFileReader.LoadDocument(outputPathConfig);
 

@@ -3,10 +3,9 @@ using System.Xml;
 using System.Security;
 using System.Xml.XPath;
 using System.Collections.Generic;
-using lanvaTro2Service.Logging;
-using lanvaTro2Service.Keys.SynchronizationTypes;
 using core;
 using corelib;
+using Exception = System.Exception;
 
 namespace lanvaTro2Service
 {

@@ -112,7 +112,7 @@ namespace lanvaTro2Service
                 // A negative result means the installed API is incompatible. The version object is
                 // released at once because it is only needed for this check.
                 int retVal = apiVersion.Check(1, 3, 7);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(apiVersion);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(apiVersion)) System.Runtime.InteropServices.Marshal.ReleaseComObject(apiVersion);
                 apiVersion = null;
 
                 if (retVal < 0)
@@ -261,25 +261,25 @@ namespace lanvaTro2Service
         {
             if (!this.m_disposed)
             {
-                if (m_engineLoose != null)
+                if (m_engineLoose != null && System.Runtime.InteropServices.Marshal.IsComObject(m_engineLoose))
                 {
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(m_engineLoose);
                     m_engineLoose = null;
                 }
 
-                if (m_engineTight != null)
+                if (m_engineTight != null && System.Runtime.InteropServices.Marshal.IsComObject(m_engineTight))
                 {
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(m_engineTight);
                     m_engineTight = null;
                 }
 
-                if (m_alternateLooseSettings != null)
+                if (m_alternateLooseSettings != null && System.Runtime.InteropServices.Marshal.IsComObject(m_alternateLooseSettings))
                 {
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(m_alternateLooseSettings);
                     m_alternateLooseSettings = null;
                 }
 
-                if (m_alternateTightSettings != null)
+                if (m_alternateTightSettings != null && System.Runtime.InteropServices.Marshal.IsComObject(m_alternateTightSettings))
                 {
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(m_alternateTightSettings);
                     m_alternateTightSettings = null;

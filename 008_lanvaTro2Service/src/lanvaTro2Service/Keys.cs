@@ -6,9 +6,8 @@ using System.Linq;
 using System.Security.Principal;
 using System.Threading;
 using System.Configuration;
-using MatchITFields;
+using static lanvaTro2Service.MatchITFields;
 using System.Text;
-using lanvaTro2Service.Properties;
 
 namespace lanvaTro2Service
 {
@@ -25,6 +24,17 @@ namespace lanvaTro2Service
 		public static int s_indexesTotalCount;
 		public static int s_indexesProcessedCount;
 		public static bool s_indexingIsCancelled;
+
+		/// <summary>
+		/// Results of the keys web methods, the same values as the ResultCodes they stand for.
+		/// </summary>
+		public enum KeyErrorCode
+		{
+			ok = (int)Configuration.ResultCodes.MethodSucceeded,
+			error = (int)Configuration.ResultCodes.UnspecifiedError,
+			noService = (int)Configuration.ResultCodes.NotConfigured,
+			pendingUpdates = (int)Configuration.ResultCodes.CompletedWithErrorRecords
+		}
 
 		public class KeyGenerationProcessInfo
 		{

@@ -5,8 +5,6 @@ using System.Text;
 using System.Configuration;
 using System.Threading;
 using System.Security.Principal;
-using MatchIT;
-using Interop.matchIT;
 using System.Xml;
 
 

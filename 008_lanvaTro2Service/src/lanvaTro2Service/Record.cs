@@ -657,9 +657,9 @@ namespace lanvaTro2Service
 
 			// Every value is already copied into managed doubles and strings, so the COM objects
 			// can be released before returning.
-			if (scores != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(scores);
-			if (mlmResults != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(mlmResults);
-			if (compareResult != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(compareResult);
+			if (scores != null && System.Runtime.InteropServices.Marshal.IsComObject(scores)) System.Runtime.InteropServices.Marshal.ReleaseComObject(scores);
+			if (mlmResults != null && System.Runtime.InteropServices.Marshal.IsComObject(mlmResults)) System.Runtime.InteropServices.Marshal.ReleaseComObject(mlmResults);
+			if (compareResult != null && System.Runtime.InteropServices.Marshal.IsComObject(compareResult)) System.Runtime.InteropServices.Marshal.ReleaseComObject(compareResult);
 
             return results;
 		}
@@ -969,7 +969,7 @@ namespace lanvaTro2Service
 		{
 			if (!this.m_disposed)
 			{
-				if (m_record!=null)
+				if (m_record!=null && System.Runtime.InteropServices.Marshal.IsComObject(m_record))
 				{
 					System.Runtime.InteropServices.Marshal.ReleaseComObject(m_record);
 					m_record = null;

@@ -6,8 +6,6 @@ using System.Configuration;
 using System.Data;
 using System.Threading;
 using System.Security.Principal;
-using MatchIT;
-using Interop.matchIT;
 using System.Data.SqlClient;
 using System.Data.OleDb;
 

@@ -392,7 +392,7 @@ namespace lanvaTro2Service
 			}
 
 			// create triggers if required
-			if(m_datasource.KeysSyncSettings.keysSyncType == KeysSyncSettings.EnumKeysSyncType.TriggerBased)
+			if(m_datasource.KeysSyncSettings.keysSyncType == DataSource.KeysSynchronizationTypes.Trigger)
 			{
 				foreach(DataSource.Table tbl in m_datasource.SourceTables)
 				{
@@ -407,7 +407,7 @@ namespace lanvaTro2Service
 		// destroy non-static database objects
 		public override void DestroyDBO()
 		{
-			if(m_datasource.KeysSyncSettings.keysSyncType == KeysSyncSettings.EnumKeysSyncType.TriggerBased)
+			if(m_datasource.KeysSyncSettings.keysSyncType == DataSource.KeysSynchronizationTypes.Trigger)
 			{
 				foreach(DataSource.Table tbl in m_datasource.SourceTables)
 				{
@@ -434,7 +434,7 @@ namespace lanvaTro2Service
 				Trace.WriteLine("Key updates in progress - no updates performed on this cycle.");
 				return uniqueIDs;
 			}
-			else if(m_datasource.KeysSyncSettings.keysSyncType != KeysSyncSettings.EnumKeysSyncType.TriggerBased)
+			else if(m_datasource.KeysSyncSettings.keysSyncType != DataSource.KeysSynchronizationTypes.Trigger)
 			{
 				PopulateUpdatesTable();
 			}
@@ -674,7 +674,7 @@ namespace lanvaTro2Service
 							if(exactsParams.Length > 0) 
 								exactsParams.Append(" UNION ALL ");
 
-							string searchType = (key.KeyType == DataSource.Key.EnumKeyType.PHONETIC) ? "phonetic" : "exact";
+							string searchType = (key.KeyType == DataSource.Key.KeyTypes.Fuzzy) ? "phonetic" : "exact";
 							exactsParams.AppendFormat("SELECT {0} {1}, '{2}' as SearchType, '{3}' as SearchIndex, '{4}' as ExactScore FROM {5} {6}", 
 								queryTopCommand, GetQueryFields(searchFields.SpecificDataSource, false), searchType, searchIndex, key.ExactScore, tables, whereClause);
 
