@@ -32,6 +32,16 @@ reg_set() {
 
 seed_registry() {
     :
+    # Matching service, as its installer would: the sample configuration copied into the install
+    # folder with the folder filled in, the install folder, and that configuration registered.
+    local inst="$RUN/lanvaTro2Service"
+    mkdir -p "$inst/config" "$inst/output"
+    for f in "$ROOT"/008_lanvaTro2Service/src/lanvaTro2Service/config/*.xml; do
+        sed "s#%INSTALLDIR%#$inst#g" "$f" > "$inst/config/$(basename "$f")"
+    done
+    reg_set 'SOFTWARE\findIT S2' "" "$inst"
+    reg_set 'SOFTWARE\findIT S2' xmlConfigPath "$inst/config/lanvaTro2Configuration.xml"
+    reg_set 'SOFTWARE\findIT S2' fileHash "$(openssl dgst -md5 -binary "$inst/config/lanvaTro2Configuration.xml" | base64)"
 }
 
 build() {
@@ -67,6 +77,7 @@ start_web() {
     printf 'pid %s/nginx.pid;\nerror_log %s/nginx.error.log;\nevents {}\nhttp {\n  access_log off;\n  client_body_temp_path %s;\n' \
         "$RUN" "$RUN" "$RUN" > "$RUN/nginx.conf"
     # Web apps: name, app folder, port.
+    web_app lanvaTro2Service "$ROOT/008_lanvaTro2Service/src/lanvaTro2Service" 53101
     printf '}\n' >> "$RUN/nginx.conf"
     nginx -c "$RUN/nginx.conf"
     echo "  nginx: PID $(cat "$RUN/nginx.pid")"

@@ -147,10 +147,10 @@ namespace lanvaTro2Service
         {
             get
             {
-                // Reading Status never returns the stored flag. It compares the registry hash with
-                // the current file, so editing the configuration file after a load makes Status
-                // false until the file is loaded again.
-                return CompareHash();
+                // The stored flag, and the registry hash must still match the current file, so
+                // editing the configuration file after a load makes Status false until the file is
+                // loaded again.
+                return m_status && CompareHash();
             }
             set
             {
@@ -225,8 +225,8 @@ namespace lanvaTro2Service
                     }
                 }
 
-                // Callers get the same value that was kept in m_status, but the Status property
-                // does not return this field. It recomputes the registry hash check on every read.
+                // Callers get the value kept in m_status; the Status property also rechecks the
+                // registry hash on every read.
                 return m_status;
             }
         }
