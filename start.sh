@@ -45,6 +45,16 @@ seed_registry() {
     done
     reg_set 'SOFTWARE\findIT S2' "" "$RUN/install"
     reg_set 'SOFTWARE\findIT S2' Features 'ADDR;PORT=8080'
+    # Matching service, as its installer would: the sample configuration copied into the install
+    # folder with the folder filled in, the install folder, and that configuration registered.
+    local inst="$RUN/lanvaTro2Service"
+    mkdir -p "$inst/config" "$inst/output"
+    for f in "$ROOT"/008_lanvaTro2Service/src/lanvaTro2Service/config/*.xml; do
+        sed "s#%INSTALLDIR%#$inst#g" "$f" > "$inst/config/$(basename "$f")"
+    done
+    reg_set 'SOFTWARE\findIT S2' "" "$inst"
+    reg_set 'SOFTWARE\findIT S2' xmlConfigPath "$inst/config/lanvaTro2Configuration.xml"
+    reg_set 'SOFTWARE\findIT S2' fileHash "$(openssl dgst -md5 -binary "$inst/config/lanvaTro2Configuration.xml" | base64)"
 }
 
 build() {
@@ -83,6 +93,7 @@ start_web() {
     # Web apps: name, app folder, port.
     web_app lanvaTro2Site "$ROOT/009_lanvaTro2Service/src/lanvaTro2Site" 53100
     web_app USAddressingWebService "$ROOT/010_USAddressingWebService/src/USAddressingWebService" 53103
+    web_app lanvaTro2Service "$ROOT/008_lanvaTro2Service/src/lanvaTro2Service" 53101
     printf '}\n' >> "$RUN/nginx.conf"
     nginx -c "$RUN/nginx.conf"
     echo "  nginx: PID $(cat "$RUN/nginx.pid")"

@@ -147,10 +147,10 @@ namespace lanvaTro2Service
         {
             get
             {
-                // Reading Status never returns the stored flag. It compares the registry hash with
-                // the current file, so editing the configuration file after a load makes Status
-                // false until the file is loaded again.
-                return CompareHash();
+                // The stored flag, and the registry hash must still match the current file, so
+                // editing the configuration file after a load makes Status false until the file is
+                // loaded again.
+                return m_status && CompareHash();
             }
             set
             {
@@ -225,8 +225,8 @@ namespace lanvaTro2Service
                     }
                 }
 
-                // Callers get the same value that was kept in m_status, but the Status property
-                // does not return this field. It recomputes the registry hash check on every read.
+                // Callers get the value kept in m_status; the Status property also rechecks the
+                // registry hash on every read.
                 return m_status;
             }
         }
@@ -1054,7 +1054,7 @@ namespace lanvaTro2Service
                 }
 
                 // what type of key is this?
-                key.KeyType = keyNode.Name.ToLower() == "exactkey" ? DataSource.Key.KeyTypes.Exact : DataSource.Key.KeyTypes.Normal;
+                key.KeyType = keyNode.Name.ToLower() == "exactkey" ? DataSource.Key.KeyTypes.Exact : DataSource.Key.KeyTypes.Fuzzy;
 
                 // if this is an exact key, set the score to either the minmatchscore value, or the provided exactscore attribute
                 if (key.KeyType == DataSource.Key.KeyTypes.Exact)
@@ -1118,10 +1118,10 @@ namespace lanvaTro2Service
         private static void AssignOutputFilePath()
         {
             // The default (unnamed) value of the registry key is taken as the install folder, and
-            // the output settings are read from config\outputSettings.xml under it. This step runs
+            // the output settings are read from config/outputSettings.xml under it. This step runs
             // even when the main file failed to parse, and it throws if the key is missing.
             RegistryKey lanvaTro2Key = GetlanvaTro2RegistryKey(false);
-            string outputPathConfig = Path.Combine(lanvaTro2Key.GetValue("").ToString(), @"config\outputSettings.xml");
+            string outputPathConfig = Path.Combine(lanvaTro2Key.GetValue("").ToString(), "config", "outputSettings.xml");
 
             XmlDocument outputPath = ConfigurationFileReader.LoadDocument(outputPathConfig);
 
