@@ -71,6 +71,8 @@ start_web() {
         "$RUN" "$RUN" "$RUN" > "$RUN/nginx.conf"
     # Web apps: name, app folder, port.
     web_app USAddressingWebService "$ROOT/010_USAddressingWebService/src/USAddressingWebService" 53103
+    # valsaDex starts in its app folder: its Web.config names the engine data folder relative to it.
+    (cd "$ROOT/004_valsaDex/src/valsaDex" && web_app valsaDex "$ROOT/004_valsaDex/src/valsaDex" 53102)
     printf '}\n' >> "$RUN/nginx.conf"
     nginx -c "$RUN/nginx.conf"
     echo "  nginx: PID $(cat "$RUN/nginx.pid")"

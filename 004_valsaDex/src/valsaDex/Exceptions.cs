@@ -2,20 +2,6 @@ using System;
 
 namespace valsaDex
 {    
-    /// <summary>
-    /// A utility class to contain any application specific exceptions.
-    /// </summary>
-    public class Exception
-    {
-        /// <summary>
-        /// The private constructor stops instances; the class holds nothing. Code in this namespace
-        /// that names Exception gets this class, so catches must use System.Exception.
-        /// </summary>
-        private Exception()
-        {
-        }
-    }
-
     // Initialisation Exception.
     public class InitException : System.Exception
     {
