@@ -53,13 +53,18 @@ namespace Tests.valsaDex
                 webConfig.Root.Element("appSettings").Elements("add").Single(e => (string)e.Attribute("key") == setting.Key).SetAttributeValue("value", setting.Value);
             webConfig.Save(Path.Combine(AppRoot, "Web.config"));
 
+            // Mono clears its shared ASP.NET temporary folder for every new host unless told not
+            // to; the web apps running on this machine keep theirs.
+            Environment.SetEnvironmentVariable("MONO_ASPNET_NODELETE", "1");
             Host = (ServiceHost)ApplicationHost.CreateApplicationHost(typeof(ServiceHost), "/", AppRoot);
         }
 
         public void Dispose()
         {
-            Host.Unload();
+            string[] temporaryDirs = Host.Unload();
             Directory.Delete(AppRoot, true);
+            foreach (string dir in temporaryDirs.Where(Directory.Exists))
+                Directory.Delete(dir, true);
         }
     }
 
@@ -124,9 +129,14 @@ namespace Tests.valsaDex
             return true;
         }
 
-        public void Unload()
+        /// <summary>
+        /// Unloads the domain; returns its ASP.NET temporary folders, for the caller to remove.
+        /// </summary>
+        public string[] Unload()
         {
             HttpRuntime.UnloadAppDomain();
+            AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
+            return new[] { HttpRuntime.CodegenDir, Path.Combine(setup.CachePath, setup.ApplicationName) };
         }
 
         private static void SetRequest()

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using com.loqate;
@@ -521,7 +522,7 @@ namespace valsaDex
         private void Initialise(ProcessResultItem pri)
         {
             FIS2FormattingInfo = pri == null ? new FIS2FormattingInfo() : new FIS2FormattingInfo(pri.FIS2FormattingInfo);
-            foreach (PropertyInfo property in s_fields.Values)
+            foreach (PropertyInfo property in s_fields.Values.Distinct())
             {
                 ProcessResultItemField source = pri == null ? null : (ProcessResultItemField)property.GetValue(pri, null);
                 property.SetValue(this, new ProcessResultItemField(source), null);
