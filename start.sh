@@ -65,9 +65,8 @@ build() {
 # web_app <name> <app folder> <port>: one fastcgi-mono-server4 and one nginx server block.
 web_app() {
     local name=$1 dir=$2 port=$3 fcgi=$(( $3 + 1000 ))
-    # Started in the app folder, so paths in its Web.config are relative to it.
-    (cd "$dir" && exec fastcgi-mono-server4 /applications=/:"$dir"/ /socket=tcp:127.0.0.1:$fcgi \
-        /logfile="$RUN/$name.fcgi.log" >"$RUN/$name.out" 2>&1) &
+    fastcgi-mono-server4 /applications=/:"$dir"/ /socket=tcp:127.0.0.1:$fcgi \
+        /logfile="$RUN/$name.fcgi.log" >"$RUN/$name.out" 2>&1 &
     echo $! >> "$RUN/pids"
     echo "  $name: PID $! http://127.0.0.1:$port/"
     cat >> "$RUN/nginx.conf" <<CONF
@@ -91,9 +90,12 @@ start_web() {
     printf 'pid %s/nginx.pid;\nerror_log %s/nginx.error.log;\nevents {}\nhttp {\n  access_log off;\n  client_body_temp_path %s;\n' \
         "$RUN" "$RUN" "$RUN" > "$RUN/nginx.conf"
     # Web apps: name, app folder, port.
-    web_app lanvaTro2Site "$ROOT/009_lanvaTro2Service/src/lanvaTro2Site" 53100
+    # The site starts in its app folder: its Web.config names its configuration files relative to it.
+    (cd "$ROOT/009_lanvaTro2Service/src/lanvaTro2Site" && web_app lanvaTro2Site "$ROOT/009_lanvaTro2Service/src/lanvaTro2Site" 53100)
     web_app USAddressingWebService "$ROOT/010_USAddressingWebService/src/USAddressingWebService" 53103
     web_app lanvaTro2Service "$ROOT/008_lanvaTro2Service/src/lanvaTro2Service" 53101
+    # valsaDex starts in its app folder: its Web.config names the engine data folder relative to it.
+    (cd "$ROOT/004_valsaDex/src/valsaDex" && web_app valsaDex "$ROOT/004_valsaDex/src/valsaDex" 53102)
     printf '}\n' >> "$RUN/nginx.conf"
     nginx -c "$RUN/nginx.conf"
     echo "  nginx: PID $(cat "$RUN/nginx.pid")"
