@@ -175,7 +175,15 @@ namespace Rentatia
             /// a new connection is opened for each request, no connection handle is required. Actual connection
             /// created is determined when the Pool is created during API initialisation.
             /// </summary>
-            Connectionless = 0
+            Connectionless = 0,
+            /// <summary>
+            /// the client reaches the address server directly at the address given to Startup.
+            /// </summary>
+            ET_NORMAL = 6,
+            /// <summary>
+            /// the client reaches the address server over HTTP at the host set with SetParam.
+            /// </summary>
+            ET_HTTP = 7
         }
 
         /// <summary>
@@ -265,7 +273,11 @@ namespace Rentatia
             /// The value 10 here is the same as QuickBrowse, so the two names cannot be told apart
             /// once converted to int.
             /// </summary>
-            PostcodeSearchEx = 10
+            PostcodeSearchEx = 10,
+            /// <summary>
+            /// picks one item (LISTITEM) of the ambiguity list of an earlier search (SEARCHSTATUS).
+            /// </summary>
+            AMBIGLIST_ITEM = 12
         }
 
         /// <summary>

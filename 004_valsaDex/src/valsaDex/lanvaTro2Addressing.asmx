@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="lanvaTro2Addressing.asmx.cs" Class="valsaDex.lanvaTro2Addressing" %>
