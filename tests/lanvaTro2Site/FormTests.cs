@@ -70,7 +70,7 @@ namespace Tests.lanvaTro2Site
             Assert.Equal(2, controls.OfType<FIWTabRecordCount>().Count());
 
             HiddenField mappings = controls.OfType<HiddenField>().Single(h => h.ID == "hfUnited KingdomAddressTransferMappings");
-            Assert.StartsWith("FIWTextBoxFlatNo$SubBuilding#FIWTextBoxAddress1$Addr_Line_1#", mappings.Value);
+            Assert.StartsWith("FIWTextBoxFlatNo$SubBuilding#FIWTextBoxAddress1$BuildingName BuildingNumber Street#", mappings.Value);
             Assert.Contains(controls.OfType<FIWAddressTransferField>(), f => f.ID == "FIWAddressTransferFieldAmbigList");
         }
     }

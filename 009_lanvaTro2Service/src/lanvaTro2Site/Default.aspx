@@ -48,6 +48,14 @@
 
         function setBox(name, value) { setBoxById('FIWTextBox' + name, value); }
 
+        // Back to the watermark label.
+        function clearBox(id) {
+            var b = byId(id);
+            if (!b) return;
+            b.value = hiddenValue('hf' + id + 'Default');
+            if (b.className.indexOf('watermark') < 0) b.className += ' watermark';
+        }
+
         // Shows (or, with an empty message, hides) the warning image beside a box.
         function showWarning(name, message) {
             var img = byId(name + 'warning');
@@ -90,16 +98,18 @@
             }
         }
 
-        function addressBoxes() {
+        // The boxes of the form; with addressOnly, the address boxes (those that reset the verified mark).
+        function formBoxes(addressOnly) {
             var list = [], inputs = document.getElementsByTagName('input');
             for (var i = 0; i < inputs.length; i++) {
-                if (inputs[i].id.indexOf('FIWTextBox') === 0) list.push(inputs[i]);
+                var b = inputs[i], handlers = (b.getAttribute('onchange') || '') + (b.getAttribute('onkeypress') || '');
+                if (b.id.indexOf('FIWTextBox') === 0 && (!addressOnly || /resetVerified|resetAll/.test(handlers))) list.push(b);
             }
             return list;
         }
 
         function markVerified() {
-            var boxes = addressBoxes();
+            var boxes = formBoxes(true);
             for (var i = 0; i < boxes.length; i++) {
                 if (boxes[i].className.indexOf('verified') < 0) boxes[i].className += ' verified';
             }
@@ -107,7 +117,7 @@
 
         // An address box changed: the address is no longer the verified one.
         function resetVerified() {
-            var boxes = addressBoxes();
+            var boxes = formBoxes(true);
             for (var i = 0; i < boxes.length; i++) boxes[i].className = boxes[i].className.replace(' verified', '');
         }
 
@@ -223,7 +233,7 @@
                         var v = values[fields[f].toLowerCase()];
                         if (v) parts.push(v);
                     }
-                    setBoxById(pair[0], parts.join(' '));
+                    if (parts.length) setBoxById(pair[0], parts.join(' ')); else clearBox(pair[0]);
                 }
             } else {
                 for (var name in values) {
@@ -261,7 +271,7 @@
             var entry = { entitytype: hiddenValue('hfNewEntityType'), parentaccountid: hiddenValue('hfParentAccountID'),
                           parentaccountname: hiddenValue('hfParentAccountName') };
             if (!entry.entitytype) { alert('Please choose how the new entry is added.'); return; }
-            var boxes = addressBoxes();
+            var boxes = formBoxes(false);
             for (var i = 0; i < boxes.length; i++) entry[boxes[i].id.substring(10)] = boxValue(boxes[i].id.substring(10));
             var host = window.opener || window.parent;
             if (host && host !== window) host.postMessage(entry, '*');
