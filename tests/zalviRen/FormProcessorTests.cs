@@ -88,7 +88,7 @@ namespace Tests.zalviRen
 <count>2</count>
 <potentialcount>2</potentialcount>
 <warning>Postcode ignored</warning>
-<matches><match DatasourceID=""1"" UniqueRef=""R1"" FullName=""John O&amp;#39;Neil"" Score=""90"" MinScore=""50"" MaxScore=""100"" /><match DatasourceID=""1"" UniqueRef=""R2"" FullName=""Ann &amp;amp; Co"" Score=""60"" MinScore=""50"" MaxScore=""100"" /></matches>
+<matches><match DatasourceID=""1"" UniqueRef=""R1"" FullName=""John O&amp;#39;Neil"" Organization=""Acme Ltd"" Postcode=""AB1 2CD"" Score=""90"" MinScore=""50"" MaxScore=""100"" /><match DatasourceID=""1"" UniqueRef=""R2"" FullName=""Ann &amp;amp; Co"" Score=""60"" MinScore=""50"" MaxScore=""100"" /></matches>
 <elapse>12</elapse>
 </results>
 <results>
@@ -184,6 +184,19 @@ namespace Tests.zalviRen
             Assert.Equal("John O'Neil", m_transfer.Value);
             Assert.Contains("Results Count - 2, Elapsed Time - 20ms", m_warnings.Text);
             Assert.Contains("- Postcode ignored", m_warnings.Text);
+        }
+
+        [Fact]
+        public void AddNewSearchesForTheEnteredNameAndParentAccounts()
+        {
+            m_service.Replies["FindMultiRecords"] = SearchReply;
+            m_fullName.Text = "john o'neil";
+            FIWFormProcessor processor = new FIWFormProcessor(m_form);
+            processor.Process("addnew");
+
+            Assert.Equal("FindMultiRecords", m_service.Calls[0].Key);
+            Assert.Equal("John O'Neil", m_transfer.Value);
+            Assert.Equal("Acme Ltd, , AB1 2CD", processor.AccountIDsAndNames["R1:Acme Ltd"]);
         }
 
         [Fact]

@@ -120,6 +120,7 @@ namespace zalviRen
                 switch (process)
                 {
                     case "search":
+                    case "addnew":
                         results = Search(sb.ToString());
 
                         int gridNum = 0;
@@ -437,6 +438,7 @@ namespace zalviRen
             switch (process)
             {
                 case "search":
+                case "addnew":
 
                     if (IsUniqueSearch())
                     {
