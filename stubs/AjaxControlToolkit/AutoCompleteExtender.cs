@@ -89,6 +89,8 @@ namespace AjaxControlToolkit
             o.AppendFormat(",list:{0},item:{1},hi:{2}}}", HttpUtility.JavaScriptStringEncode(CompletionListCssClass, true), HttpUtility.JavaScriptStringEncode(CompletionListItemCssClass, true), HttpUtility.JavaScriptStringEncode(CompletionListHighlightedItemCssClass, true));
 
             writer.Write("<script type=\"text/javascript\">");
+            // The target box may come after this script in the page, so the wiring waits for the document.
+            writer.Write("(function(go){if(document.readyState=='loading')document.addEventListener('DOMContentLoaded',go);else go();})(function(){");
             writer.Write("(function(t,o){if(!t||t.__ac)return;t.__ac=1;t.setAttribute('autocomplete','off');");
             writer.Write("var l=document.createElement('ul'),tm,sel=-1;l.className=o.list;l.style.position='absolute';l.style.zIndex=1000;l.style.display='none';t.parentNode.insertBefore(l,t.nextSibling);");
             writer.Write("function hi(i){for(var k=0;k<l.children.length;k++)l.children[k].className=k==i?o.item+' '+o.hi:o.item;sel=i;}");
@@ -102,7 +104,7 @@ namespace AjaxControlToolkit
             writer.Write("else if(e.keyCode==13&&sel>=0){pick(sel);e.preventDefault();}else if(e.keyCode==27){l.style.display='none';}});");
             writer.Write("t.addEventListener('keyup',function(e){if([13,27,38,40].indexOf(e.keyCode)>=0)return;clearTimeout(tm);tm=setTimeout(ask,o.interval);});");
             writer.Write("t.addEventListener('blur',function(){setTimeout(function(){l.style.display='none';},150);});");
-            writer.Write("}})(document.getElementById({0}),{1});", HttpUtility.JavaScriptStringEncode(targetId, true), o.ToString());
+            writer.Write("}})(document.getElementById({0}),{1});}});", HttpUtility.JavaScriptStringEncode(targetId, true), o.ToString());
             writer.Write("</script>");
         }
     }
