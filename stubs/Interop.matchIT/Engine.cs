@@ -148,10 +148,14 @@ namespace matchIT
                 .Select(Alnum).Where(w => w != "" && !(dropNoise && Array.IndexOf(s_orgNoise, w) >= 0)).Take(3).ToArray();
         }
 
-        /// <summary>The street: the thoroughfare, or else the first address line.</summary>
+        private static readonly Dictionary<string, string> s_streetWords = new Dictionary<string, string>
+            { { "ST", "STREET" }, { "RD", "ROAD" }, { "AVE", "AVENUE" }, { "LN", "LANE" }, { "DR", "DRIVE" }, { "CRES", "CRESCENT" } };
+
+        /// <summary>The street (the thoroughfare, or else the first address line), its abbreviations written out.</summary>
         private static string Street(AddressFields a)
         {
-            return (Empty(a.Elements.Thoroughfare) ? a.Lines.Line1 : a.Elements.Thoroughfare ?? "").Trim().ToUpperInvariant();
+            string street = (Empty(a.Elements.Thoroughfare) ? a.Lines.Line1 : a.Elements.Thoroughfare ?? "").Trim().ToUpperInvariant();
+            return string.Join(" ", street.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(w => s_streetWords.ContainsKey(w.TrimEnd('.')) ? s_streetWords[w.TrimEnd('.')] : w));
         }
 
         private static void SplitNumber(string number, out string area, out string local)
