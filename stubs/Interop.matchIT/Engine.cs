@@ -222,7 +222,7 @@ namespace matchIT
             result.Levels["telephone"] = Level(m1.TelAreaCode + m1.TelLocalNumber, m2.TelAreaCode + m2.TelLocalNumber,
                 () => m1.TelLocalNumber == m2.TelLocalNumber,
                 () => m1.TelLocalNumber.Length >= 4 && m2.TelLocalNumber.EndsWith(m1.TelLocalNumber.Substring(m1.TelLocalNumber.Length - 4)));
-            string d1 = new string(a.DateOfBirth.Date.Where(char.IsDigit).ToArray()), d2 = new string(b.DateOfBirth.Date.Where(char.IsDigit).ToArray());
+            string d1 = new string((a.DateOfBirth.Date ?? "").Where(char.IsDigit).ToArray()), d2 = new string((b.DateOfBirth.Date ?? "").Where(char.IsDigit).ToArray());
             result.Levels["dateofbirth"] = Level(d1, d2, () => false,
                 () => d1.Length >= 4 && d2.Length == d1.Length && d1.Substring(0, 2) == d2.Substring(2, 2) && d1.Substring(2, 2) == d2.Substring(0, 2) && d1.Substring(4) == d2.Substring(4));
             for (int i = 1; i <= 9; i++)
