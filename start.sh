@@ -31,19 +31,25 @@ reg_set() {
 }
 
 seed_registry() {
-
     # US addressing (010): the address engine's data folder (Path) and the TIGER data folder (PATH).
     reg_set 'SOFTWARE\Wow6432Node\Loqate\Data' Path "$ROOT/stubs/com.loqate/data"
     reg_set 'SOFTWARE\Wow6432Node\Loqate\Data' PATH "$ROOT/stubs/CSTiger/data"
-    # IIS configurators (006, 007): the install folder (default value) and features; its
-    # website/ folder holds the four web apps, as the installer lays them out.
-    mkdir -p "$RUN/install/website"
+    # The install folder (default value of the product key), as the installer lays it out: its
+    # website/ folder holds the four web apps, its config/ folder the matching service's sample
+    # configuration with the folder filled in, and that configuration is registered.
+    local inst="$RUN/install"
+    mkdir -p "$inst/website" "$inst/config" "$inst/output"
     for app in 009_lanvaTro2Service/src/lanvaTro2Site 008_lanvaTro2Service/src/lanvaTro2Service \
                010_USAddressingWebService/src/USAddressingWebService 004_valsaDex/src/valsaDex; do
-        ln -sfn "$ROOT/$app" "$RUN/install/website/$(basename "$app")"
+        ln -sfn "$ROOT/$app" "$inst/website/$(basename "$app")"
     done
-    reg_set 'SOFTWARE\findIT S2' "" "$RUN/install"
+    for f in "$ROOT"/008_lanvaTro2Service/src/lanvaTro2Service/config/*.xml; do
+        sed "s#%INSTALLDIR%#$inst#g" "$f" > "$inst/config/$(basename "$f")"
+    done
+    reg_set 'SOFTWARE\findIT S2' "" "$inst"
     reg_set 'SOFTWARE\findIT S2' Features 'ADDR;PORT=8080'
+    reg_set 'SOFTWARE\findIT S2' xmlConfigPath "$inst/config/lanvaTro2Configuration.xml"
+    reg_set 'SOFTWARE\findIT S2' fileHash "$(openssl dgst -md5 -binary "$inst/config/lanvaTro2Configuration.xml" | base64)"
 }
 
 build() {
@@ -80,6 +86,7 @@ start_web() {
         "$RUN" "$RUN" "$RUN" > "$RUN/nginx.conf"
     # Web apps: name, app folder, port.
     web_app USAddressingWebService "$ROOT/010_USAddressingWebService/src/USAddressingWebService" 53103
+    web_app lanvaTro2Service "$ROOT/008_lanvaTro2Service/src/lanvaTro2Service" 53101
     printf '}\n' >> "$RUN/nginx.conf"
     nginx -c "$RUN/nginx.conf"
     echo "  nginx: PID $(cat "$RUN/nginx.pid")"
