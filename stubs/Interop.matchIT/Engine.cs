@@ -148,10 +148,14 @@ namespace matchIT
                 .Select(Alnum).Where(w => w != "" && !(dropNoise && Array.IndexOf(s_orgNoise, w) >= 0)).Take(3).ToArray();
         }
 
-        /// <summary>The street: the thoroughfare, or else the first address line.</summary>
+        private static readonly Dictionary<string, string> s_streetWords = new Dictionary<string, string>
+            { { "ST", "STREET" }, { "RD", "ROAD" }, { "AVE", "AVENUE" }, { "LN", "LANE" }, { "DR", "DRIVE" }, { "CRES", "CRESCENT" } };
+
+        /// <summary>The street (the thoroughfare, or else the first address line), its abbreviations written out.</summary>
         private static string Street(AddressFields a)
         {
-            return (Empty(a.Elements.Thoroughfare) ? a.Lines.Line1 : a.Elements.Thoroughfare ?? "").Trim().ToUpperInvariant();
+            string street = (Empty(a.Elements.Thoroughfare) ? a.Lines.Line1 : a.Elements.Thoroughfare ?? "").Trim().ToUpperInvariant();
+            return string.Join(" ", street.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(w => s_streetWords.ContainsKey(w.TrimEnd('.')) ? s_streetWords[w.TrimEnd('.')] : w));
         }
 
         private static void SplitNumber(string number, out string area, out string local)
@@ -218,7 +222,7 @@ namespace matchIT
             result.Levels["telephone"] = Level(m1.TelAreaCode + m1.TelLocalNumber, m2.TelAreaCode + m2.TelLocalNumber,
                 () => m1.TelLocalNumber == m2.TelLocalNumber,
                 () => m1.TelLocalNumber.Length >= 4 && m2.TelLocalNumber.EndsWith(m1.TelLocalNumber.Substring(m1.TelLocalNumber.Length - 4)));
-            string d1 = new string(a.DateOfBirth.Date.Where(char.IsDigit).ToArray()), d2 = new string(b.DateOfBirth.Date.Where(char.IsDigit).ToArray());
+            string d1 = new string((a.DateOfBirth.Date ?? "").Where(char.IsDigit).ToArray()), d2 = new string((b.DateOfBirth.Date ?? "").Where(char.IsDigit).ToArray());
             result.Levels["dateofbirth"] = Level(d1, d2, () => false,
                 () => d1.Length >= 4 && d2.Length == d1.Length && d1.Substring(0, 2) == d2.Substring(2, 2) && d1.Substring(2, 2) == d2.Substring(0, 2) && d1.Substring(4) == d2.Substring(4));
             for (int i = 1; i <= 9; i++)
