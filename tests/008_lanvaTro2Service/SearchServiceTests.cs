@@ -82,7 +82,7 @@ namespace Tests.MatchingService
             Assert.Equal("Jones", result.ResultRecords[1].LastName);
         }
 
-        [Fact(Skip = "SearchFields escapes the echoed input, so the reply's data/contact element that FindRecordsResult reads is missing")]
+        [Fact]
         public void FindRecordsReachesTheDataSourceAndReturnsItsError()
         {
             LoadSample(true);

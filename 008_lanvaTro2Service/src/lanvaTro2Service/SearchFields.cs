@@ -34,7 +34,7 @@ namespace lanvaTro2Service
         public bool IsInitialised { get; private set; }
         public string InitialisationError { get; private set; }
 
-        /// <summary>The input, escaped for echoing inside the results XML.</summary>
+        /// <summary>The input element, echoed inside the results XML (escaped text if it does not parse).</summary>
         public string InputData { get; private set; }
 
         public DataSource SpecificDataSource { get; private set; }
@@ -91,6 +91,7 @@ namespace lanvaTro2Service
             try
             {
                 XmlNode input = ConfigurationFileReader.LoadDocumentFromString(inputData).DocumentElement;
+                InputData = input.OuterXml;
                 SpecificDataSource = FindDataSource(input);
 
                 if (SpecificDataSource.Engine == null || SpecificDataSource.Engine.LooseHandle == null || SpecificDataSource.Engine.TightHandle == null)
