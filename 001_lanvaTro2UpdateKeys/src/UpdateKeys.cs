@@ -7,7 +7,7 @@ using System.Timers;
 using System.Configuration;
 using lanvaTro2UpdateKeys.lanvaTro2ServWebRef;
 using lanvaTro2Service;
-using lanvaTro2Service.Configuration;
+using static lanvaTro2Service.Configuration;
 
 namespace lanvaTro2UpdateKeys
 {
@@ -47,7 +47,7 @@ namespace lanvaTro2UpdateKeys
                 // still starts.
                 ErrorLog errorLog = new ErrorLog();
                 errorLog.LogError("Windows Service Error", ex,
-                    ErrorLog.ErrorType.SystemError);
+                    ErrorLog.ErrorType.Error);
             }
         }
 
@@ -257,13 +257,13 @@ namespace lanvaTro2UpdateKeys
         {
             try
             {
-                Service1 lanvaTro2Service = new Service1();
+                lanvaTro2ServWebRef.Service1 lanvaTro2Service = new lanvaTro2ServWebRef.Service1();
                 // -1 waits for the service without a time limit.
                 lanvaTro2Service.Timeout = -1;
 
                 int iRetVal = lanvaTro2Service.PerformPendingKeyUpdates();
 
-                if (iRetVal != (int) ResultCodes.SUCCESS)
+                if (iRetVal != (int) ResultCodes.MethodSucceeded)
                 {
                     throw new Exception(
                         String.Format(
@@ -275,7 +275,7 @@ namespace lanvaTro2UpdateKeys
             {
                 ErrorLog errorLog = new ErrorLog();
                 errorLog.LogError("Windows Service Error", ex,
-                    ErrorLog.ErrorType.SystemError);
+                    ErrorLog.ErrorType.Error);
             }
         }
     }
