@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # start.sh <program> [args...] - builds and starts one program of the back end on this machine.
-# Programs: web (the four web apps on 127.0.0.1), AppendToPath.
+# Programs: web (the four web apps on 127.0.0.1), AppendToPath, lanvaTro2UpdateKeys.
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
 RUN="$ROOT/.run"
@@ -78,6 +78,9 @@ case "$program" in
     AppendToPath)
         build; seed_registry
         exec mono "$ROOT/002_AppendToPath/src/bin/Debug/net48/AppendToPath.exe" "$@" ;;
+    lanvaTro2UpdateKeys)
+        build; seed_registry; need xvfb
+        exec xvfb-run -a mono "$ROOT/001_lanvaTro2UpdateKeys/src/bin/Debug/net48/lanvaTro2UpdateKeys.exe" "$@" ;;
     web)
         build; seed_registry
         start_web ;;
