@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # start.sh <program> [args...] - builds and starts one program of the back end on this machine.
-# Programs: web (the four web apps on 127.0.0.1), AppendToPath.
+# Programs: web (the four web apps on 127.0.0.1), AppendToPath, lanvaTro2UpdateKeys.
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
 RUN="$ROOT/.run"
@@ -31,28 +31,23 @@ reg_set() {
 }
 
 seed_registry() {
-
     # US addressing (010): the address engine's data folder (Path) and the TIGER data folder (PATH).
     reg_set 'SOFTWARE\Wow6432Node\Loqate\Data' Path "$ROOT/stubs/com.loqate/data"
     reg_set 'SOFTWARE\Wow6432Node\Loqate\Data' PATH "$ROOT/stubs/CSTiger/data"
-    # IIS configurators (006, 007): the install folder (default value) and features; its
-    # website/ folder holds the four web apps, as the installer lays them out. The site's demo
-    # mode (?demo=true) reads the same install folder.
-    mkdir -p "$RUN/install/website"
+    # The install folder (default value of the product key), as the installer lays it out: its
+    # website/ folder holds the four web apps, its config/ folder the matching service's sample
+    # configuration with the folder filled in, and that configuration is registered.
+    local inst="$RUN/install"
+    mkdir -p "$inst/website" "$inst/config" "$inst/output"
     for app in 009_lanvaTro2Service/src/lanvaTro2Site 008_lanvaTro2Service/src/lanvaTro2Service \
                010_USAddressingWebService/src/USAddressingWebService 004_valsaDex/src/valsaDex; do
-        ln -sfn "$ROOT/$app" "$RUN/install/website/$(basename "$app")"
+        ln -sfn "$ROOT/$app" "$inst/website/$(basename "$app")"
     done
-    reg_set 'SOFTWARE\findIT S2' "" "$RUN/install"
-    reg_set 'SOFTWARE\findIT S2' Features 'ADDR;PORT=8080'
-    # Matching service, as its installer would: the sample configuration copied into the install
-    # folder with the folder filled in, the install folder, and that configuration registered.
-    local inst="$RUN/lanvaTro2Service"
-    mkdir -p "$inst/config" "$inst/output"
     for f in "$ROOT"/008_lanvaTro2Service/src/lanvaTro2Service/config/*.xml; do
         sed "s#%INSTALLDIR%#$inst#g" "$f" > "$inst/config/$(basename "$f")"
     done
     reg_set 'SOFTWARE\findIT S2' "" "$inst"
+    reg_set 'SOFTWARE\findIT S2' Features 'ADDR;PORT=8080'
     reg_set 'SOFTWARE\findIT S2' xmlConfigPath "$inst/config/lanvaTro2Configuration.xml"
     reg_set 'SOFTWARE\findIT S2' fileHash "$(openssl dgst -md5 -binary "$inst/config/lanvaTro2Configuration.xml" | base64)"
 }
@@ -113,6 +108,9 @@ case "$program" in
     lanvaTro2IIS7Config)
         need xvfb; build; seed_registry
         exec xvfb-run -a mono "$ROOT/007_lanvaTro2IIS7Config/src/bin/Debug/net48/lanvaTro2IIS7Config.exe" "$@" ;;
+    lanvaTro2UpdateKeys)
+        build; seed_registry; need xvfb
+        exec xvfb-run -a mono "$ROOT/001_lanvaTro2UpdateKeys/src/bin/Debug/net48/lanvaTro2UpdateKeys.exe" "$@" ;;
     web)
         build; seed_registry
         start_web ;;
