@@ -16,8 +16,7 @@ namespace Tests.MatchingService
     /// The matching service as its host calls it, over the sample configuration installed the way
     /// start.sh installs it. No SQL Server runs here, so loading ends at the connection test.
     /// </summary>
-    // Shares the install folder's registry key with the IIS configurator tests, so never runs beside them.
-    [Collection("Desktop")]
+    [Collection("matching service")]
     public class MatchingServiceTests
     {
         private static readonly string s_install = InstallSample();
