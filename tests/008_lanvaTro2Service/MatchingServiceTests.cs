@@ -21,7 +21,7 @@ namespace Tests.MatchingService
     {
         private static readonly string s_install = InstallSample();
 
-        private static string SampleConfig { get { return Path.Combine(s_install, "config", "lanvaTro2Configuration.xml"); } }
+        internal static string SampleConfig { get { return Path.Combine(s_install, "config", "lanvaTro2Configuration.xml"); } }
 
         private static string InstallSample()
         {

@@ -11,25 +11,12 @@ namespace Tests.MatchingService
 {
     /// <summary>
     /// The search service's three operations through lanvaTro2SearchService, over the sample
-    /// configuration installed as start.sh installs it. No SQL Server runs here.
+    /// configuration that MatchingServiceTests installs. No SQL Server runs here.
     /// </summary>
     [Collection("matching service")]
     public class SearchServiceTests
     {
-        private static readonly string s_config = InstallSample();
-
-        private static string InstallSample()
-        {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Backend.sln")))
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-
-            string install = Path.Combine(Path.GetTempPath(), "lanvaTro2SearchServiceTests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(install, "config"));
-            foreach (string file in Directory.GetFiles(Path.Combine(root, "008_lanvaTro2Service", "src", "lanvaTro2Service", "config"), "*.xml"))
-                File.WriteAllText(Path.Combine(install, "config", Path.GetFileName(file)), File.ReadAllText(file).Replace("%INSTALLDIR%", install));
-            return Path.Combine(install, "config", "lanvaTro2Configuration.xml");
-        }
+        private static readonly string s_config = MatchingServiceTests.SampleConfig;
 
         /// <summary>Registers and loads the sample (it fails at the connection test), then sets the service's enabled state.</summary>
         private static void LoadSample(bool enabled)
