@@ -377,8 +377,8 @@ namespace Rentatia
         }
 
         /// <summary>
-        /// ADDR matches when every word of the input is a word of the address; any other column
-        /// when it contains the input, ignoring case.
+        /// ADDR matches when every word of the input is a word of the address or of its country;
+        /// any other column when it contains the input, ignoring case.
         /// </summary>
         private static Result Match(Session session, string[] whereFields, string[] values)
         {
@@ -398,7 +398,11 @@ namespace Rentatia
                     if (!address.TryGetValue(whereFields[i] ?? string.Empty, out value))
                         { Module1.SetError(ERR_FIELD); return null; }
                     if (whereFields[i] == "ADDR")
-                        match = Tokens(values[i]).TrueForAll(Tokens(value).Contains);
+                    {
+                        string country;
+                        address.TryGetValue("COUNTRY", out country);
+                        match = Tokens(values[i]).TrueForAll(Tokens(value + "," + country).Contains);
+                    }
                     else
                         match = value.IndexOf(values[i] ?? string.Empty, StringComparison.OrdinalIgnoreCase) >= 0;
                 }

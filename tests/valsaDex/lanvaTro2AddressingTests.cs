@@ -58,7 +58,8 @@ namespace Tests.valsaDex
             Assert.Equal("C", reply["outputstatus"]);
             Assert.Equal("4", reply["matchlvl"]);
             Assert.Equal("1", reply["buildingnumber"]);
-            Assert.Equal("LS1 1AA", reply["postcode"]);
+            // The postcode comes without its space, as the web site expects it.
+            Assert.Equal("LS11AA", reply["postcode"]);
             // The organisation line is left out and the post town ends the lines.
             Assert.Equal("1 High Street", reply["addr_line_1"]);
             Assert.False(reply.ContainsKey("addr_line_2"));
@@ -95,8 +96,10 @@ namespace Tests.valsaDex
         [Fact]
         public void StringsCrossTheClientLibraryInThePoolsCodePageAndComeBackEscaped()
         {
-            Dictionary<string, string> reply = Reply(m_service.Search(Handle("ROW"), ClientApi.SearchType.SingleSearch, "Müllerstraße 5 München", ""));
+            // A rest-of-world lookup names the country, as the web site sends it.
+            Dictionary<string, string> reply = Reply(m_service.Search(Handle("ROW"), ClientApi.SearchType.SingleSearch, "Müllerstraße 5, 80331 München, Germany", ""));
             Assert.Equal("1", reply["rescode"]);
+            Assert.Equal("2", Reply(m_service.Search(Handle("ROW"), ClientApi.SearchType.SingleSearch, "Müllerstraße 5, 80331 München, France", ""))["rescode"]);
             Assert.Equal("Müllerstraße", reply["street"]);
             Assert.Equal("München", reply["posttown"]);
 
