@@ -1,6 +1,7 @@
 // Stand-in for the matching engine's COM interop: key generation, comparison, matching rules and scoring.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -72,8 +73,9 @@ namespace matchIT
         #region Generate
 
         /// <summary>
-        /// Copies the input into the output record (cleaned), then derives its matching and key
-        /// fields. The postcode is split the UK way only when the settings say the data is UK.
+        /// Copies the input into the output record (cleaned: names and organisation in proper
+        /// case), then derives its matching and key fields. The postcode is split the UK way only
+        /// when the settings say the data is UK.
         /// </summary>
         public void GenerateEx(InputFields input, Record output, EngineSettings settings)
         {
@@ -82,6 +84,13 @@ namespace matchIT
             NameElements n = f.Addressee.NameElements;
             MatchingFields m = output.MatchingFields;
             KeyFields k = output.KeyFields;
+
+            f.Addressee.FullName = ProperCase(f.Addressee.FullName);
+            n.Prefix = ProperCase(n.Prefix);
+            n.FirstNames = ProperCase(n.FirstNames);
+            n.MiddleNames = ProperCase(n.MiddleNames);
+            n.LastName = ProperCase(n.LastName);
+            f.Organization.Name = ProperCase(f.Organization.Name);
 
             if (Empty(n.LastName) && Empty(n.FirstNames) && !Empty(f.Addressee.FullName))
                 SplitFullName(f.Addressee.FullName, n);
@@ -183,6 +192,8 @@ namespace matchIT
             return sb.ToString().PadRight(4, '0');
         }
 
+        /// <summary>Each word's first letter upper case, the rest lower.</summary>
+        private static string ProperCase(string s) { return CultureInfo.InvariantCulture.TextInfo.ToTitleCase((s ?? "").ToLowerInvariant()); }
         private static bool Empty(string s) { return string.IsNullOrWhiteSpace(s); }
         private static string Letters(string s) { return new string((s ?? "").ToUpperInvariant().Where(c => c >= 'A' && c <= 'Z').ToArray()); }
         private static string Alnum(string s) { return new string((s ?? "").ToUpperInvariant().Where(c => (c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9')).ToArray()); }

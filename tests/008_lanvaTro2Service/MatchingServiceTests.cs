@@ -206,6 +206,11 @@ namespace Tests.MatchingService
                 Assert.Equal("John Smith", results.SelectSingleNode("results/dataProcessed/pElement[@name='Contact']/@value").Value);
                 Assert.NotNull(results.SelectSingleNode("results/warning"));
 
+                // The search lowercases its input; the engine gives the cleaned name back cased.
+                results.LoadXml(service.FindMultiRecords("<contact fullname='jane doe' organization='acme widgets ltd' />"));
+                Assert.Equal("Jane Doe", results.SelectSingleNode("resultsroot/results/dataProcessed/pElement[@name='FullName']/@value").Value);
+                Assert.Equal("Acme Widgets Ltd", results.SelectSingleNode("resultsroot/results/dataProcessed/pElement[@name='Organization']/@value").Value);
+
                 Assert.StartsWith("Deletion Error:", service.DeleteRecords("<contact specificdatasourcenumber='0' uniquerefs='1,2' />"));
                 Assert.StartsWith("Output Error:", service.OutputRecords("<contact specificdatasourcenumber='0' uniquerefs='1,2' />"));
             }
