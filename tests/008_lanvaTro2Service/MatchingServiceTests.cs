@@ -121,6 +121,7 @@ namespace Tests.MatchingService
             Assert.False(service.LoadConfiguration(SampleConfig, null));
             List<string> errors = service.ConfigurationErrorList();
             Assert.Equal("There is an error with one of your connection for the datasource Contacts", errors[0]);
+            Assert.Equal("There is an error with one of your connection for the datasource Accounts", errors[1]);
             Assert.DoesNotContain(errors, e => e.Contains("Engine") || e.Contains("weightings") || e.Contains("field mappings"));
             Assert.Equal(9, service.GetOutputFields().Count);
         }
@@ -178,7 +179,7 @@ namespace Tests.MatchingService
                 Assert.Equal(new List<string> { "a", "b" }, byNumber.RefsOfRecordsToDeleteOrOutput);
             }
 
-            using (SearchFields noSuchNumber = new SearchFields("<contact specificdatasourcenumber='1' uniquerefs='a' />"))
+            using (SearchFields noSuchNumber = new SearchFields("<contact specificdatasourcenumber='2' uniquerefs='a' />"))
                 Assert.False(noSuchNumber.IsInitialised);
 
             using (SearchFields noSuchId = new SearchFields("<contact specificdatasource='9' lastname='Smith' />"))
@@ -210,6 +211,10 @@ namespace Tests.MatchingService
                 results.LoadXml(service.FindMultiRecords("<contact fullname='jane doe' organization='acme widgets ltd' />"));
                 Assert.Equal("Jane Doe", results.SelectSingleNode("resultsroot/results/dataProcessed/pElement[@name='FullName']/@value").Value);
                 Assert.Equal("Acme Widgets Ltd", results.SelectSingleNode("resultsroot/results/dataProcessed/pElement[@name='Organization']/@value").Value);
+
+                // Data source 2 (the site's Accounts) is configured too: its search ends at the same missing database.
+                results.LoadXml(service.FindMultiRecords("<contact lastname='smith' specificdatasource='2' />"));
+                Assert.DoesNotContain("not configured", results.SelectSingleNode("resultsroot/results/warning").InnerText);
 
                 Assert.StartsWith("Deletion Error:", service.DeleteRecords("<contact specificdatasourcenumber='0' uniquerefs='1,2' />"));
                 Assert.StartsWith("Output Error:", service.OutputRecords("<contact specificdatasourcenumber='0' uniquerefs='1,2' />"));
