@@ -7,7 +7,7 @@ namespace AppendToPath {
             
             string dirtocheck = args[0];
 
-            string x = Environment.GetEnvironmentVariable("PATH");
+            string x = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) ?? "";
 
             string name = "PATH";
 
