@@ -89,6 +89,10 @@ namespace core
 				{
 					LogWarning(string.Format("Unable to open debug log '{0}' ({1})", m_pathname, e.Message));
 				}
+				catch (UnauthorizedAccessException e)
+				{
+					LogWarning(string.Format("Unable to open debug log '{0}' ({1})", m_pathname, e.Message));
+				}
 			}
 
 			// Disabled-level lines always pass the level check, so start and stop lines are logged
