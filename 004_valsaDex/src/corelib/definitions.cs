@@ -320,7 +320,7 @@ public abstract class ColumnDefinition
    {
       // Matching ignores case. The upper-cased name is what string and binary columns store and
       // emit. A null type throws NullReferenceException.
-      type = type.ToUpper();
+      type = type.ToUpperInvariant();
       switch (type)
       {
       case "BIT": return new BitColumn(name, options);
