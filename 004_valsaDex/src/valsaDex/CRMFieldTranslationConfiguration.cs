@@ -133,6 +133,8 @@ namespace valsaDex
                                 //Iterate through the translation settings.
                                 foreach (XmlNode translation in configNode.ChildNodes)
                                 {
+                                    if (translation.NodeType != XmlNodeType.Element)
+                                        continue;
                                     Translation t = new Translation();
 
                                     //Add field definitions.
