@@ -97,6 +97,12 @@ namespace valsaDex
 
                 m_statusMessage = string.Format("Casing Configuration Status - Initialisation Error : {0}", ex.Message);
             }
+            catch (ArgumentException ex)
+            {
+                m_isEnabled = false;
+
+                m_statusMessage = string.Format("Casing Configuration Status - Initialisation Error : {0}", ex.Message);
+            }
         }
         #endregion
     }
