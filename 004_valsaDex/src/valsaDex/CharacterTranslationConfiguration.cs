@@ -101,6 +101,8 @@ namespace valsaDex
 
                                 foreach (XmlNode translationElement in topLevelElement.ChildNodes)
                                 {
+                                    if (translationElement.NodeType != XmlNodeType.Element)
+                                        continue;
                                     Translation translation = new Translation();
                                     // Attributes are read by position, not by name: first is the
                                     // text to find, second its replacement and third the country
@@ -126,6 +128,7 @@ namespace valsaDex
             catch (Exception ex)
             {
                 m_errorMessage = ex.Message;
+                m_isActive = false;
             }
         }
         public ProcessResult ApplyTranslations(ProcessResult result)
