@@ -33,6 +33,10 @@ namespace valsaDex
         // Active connection session handle.
         protected int handle_;
 
+        // Number of connections currently holding a session handle, across the process.
+        private static int openConnections_;
+        private static readonly object countLock_ = new object();
+
         // All fields accessible by our API.
         protected string[] allAvailableFields_;
 
@@ -127,6 +131,10 @@ namespace valsaDex
             {
                 throw new RentatiaException("Connect failure");
             }
+            lock (countLock_)
+            {
+                openConnections_++;
+            }
 
             // Get a list of all the fields available in the dataset
             const int timeoutInSeconds = timeoutInSeconds_;
@@ -199,6 +207,10 @@ namespace valsaDex
             {
                 ClientApi.Disconnect(handle_);
                 handle_ = 0;
+                lock (countLock_)
+                {
+                    openConnections_--;
+                }
                 // Cleanup shuts down sockets for the whole process, so only the last connection
                 // should pass true.
                 if (stopWinsock)
@@ -217,8 +229,11 @@ namespace valsaDex
         /// </summary>
         public void Dispose()
         {
-            // Dispose always stops sockets, even if other connections are still open.
-            this.Disconnect(true);
+            // Dispose stops sockets only when this is the last open connection.
+            lock (countLock_)
+            {
+                this.Disconnect(openConnections_ == 1);
+            }
         }
 
         #endregion
