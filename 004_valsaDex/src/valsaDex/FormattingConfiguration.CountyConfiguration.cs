@@ -464,7 +464,7 @@ namespace valsaDex
 
 
                     m_matchRuleLabel = ConfigurationFileReader.GetOptionalStringValue(formatConfigNode, "mappings/matchRuleLabel", string.Empty);
-                    m_localityExtra = ConfigurationFileReader.GetOptionalStringValue(formatConfigNode, "mappings/m_localityExtra", string.Empty);
+                    m_localityExtra = ConfigurationFileReader.GetOptionalStringValue(formatConfigNode, "mappings/localityExtra", string.Empty);
                     m_dependentLocalityName = ConfigurationFileReader.GetOptionalStringValue(formatConfigNode, "mappings/dependentLocalityName", string.Empty);
                     m_dependentLocalityType = ConfigurationFileReader.GetOptionalStringValue(formatConfigNode, "mappings/dependentLocalityType", string.Empty);
                     m_doubleDependentLocalityName = ConfigurationFileReader.GetOptionalStringValue(formatConfigNode, "mappings/doubleDependentLocalityName", string.Empty);
