@@ -154,8 +154,20 @@ namespace valsaDex
                 // initialised.
                 foreach (FileInfo fileInfo in formatConfigDir.GetFiles("*.xml"))
                 {
-                    m_formattingConfigurations.Add(
-                        new FormattingConfiguration(fileInfo));
+                    FormattingConfiguration formattingConfig
+                        = new FormattingConfiguration(fileInfo);
+
+                    if (!formattingConfig.IsValid)
+                    {
+                        throw new Exception(
+                                            string.Format(
+                                            "The Format Configuration file " +
+                                            "'{0}' is not valid.",
+                                            fileInfo.Name
+                                         ));
+                    }
+
+                    m_formattingConfigurations.Add(formattingConfig);
                 }
 
                 m_isInitialised = true;
