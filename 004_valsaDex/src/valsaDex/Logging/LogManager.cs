@@ -263,7 +263,7 @@ namespace valsaDex.Logging
                             // default location.
                             InitialiseDefaultLogFile();
 
-                            using (StreamWriter logWriter = new StreamWriter(m_logFile.Open(FileMode.Append)))
+                            using (StreamWriter logWriter = new StreamWriter(m_logFile.Open(FileMode.Append, FileAccess.Write)))
                             {
                                 foreach (LogItem log in m_logItems)
                                 {
@@ -433,6 +433,7 @@ namespace valsaDex.Logging
                 //Reset the log file.
                 m_logFile.Open(FileMode.Truncate, FileAccess.ReadWrite).Dispose();
                 m_logFile.Refresh();
+                m_firstLogTime = DateTime.MinValue;
             }
             catch (Exception ex)
             {
