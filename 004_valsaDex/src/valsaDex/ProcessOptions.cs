@@ -603,7 +603,7 @@ namespace valsaDex
             OutputAddressFormat = false;
             ToolInfo = false;
             UseCustomLexicons = false;
-            UseSymbolicTransliteration = true;
+            UseSymbolicTransliteration = false;
             LogInput = false;
             LogOutput = false;
             OutputCasing = CasingOptions.UseDefault;
@@ -619,26 +619,26 @@ namespace valsaDex
         public enum CasingOptions
         {
             [EnumMember]
+            UseDefault,
+            [EnumMember]
             Title,
             [EnumMember]
             Upper,
             [EnumMember]
-            Lower,
-            [EnumMember]
-            UseDefault
+            Lower
         }
 
         [DataContract(Namespace = "http://www.ixvonix.example/matchit_api/webservices/")]
         public enum RangeDecoposeOptions
         {
             [EnumMember]
+            UseDefault,
+            [EnumMember]
             Match,
             [EnumMember]
             Range,
             [EnumMember]
-            Full,
-            [EnumMember]
-            UseDefault
+            Full
         }
     }
 }
