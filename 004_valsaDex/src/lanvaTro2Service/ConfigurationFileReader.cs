@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 using System.IO;
 using System.Text;
@@ -323,9 +324,8 @@ namespace lanvaTro2Service
                 throw new Exception("Error getting integer value '" + nodeXPath + "' relative to the node '"
                     + xmlNode.Name + "' - the node path doesn't exist.");
 
-            // The parse uses the current culture's decimal separator, so "1.5" can fail or read
-            // differently on a server with another culture.
-            return double.Parse(foundNode.InnerText);
+            // The parse uses the invariant culture, so "1.5" reads the same on every server.
+            return double.Parse(foundNode.InnerText, CultureInfo.InvariantCulture);
         }
 
 
@@ -339,7 +339,7 @@ namespace lanvaTro2Service
             if (foundNode == null)
                 return defaultValue;
 
-            return double.Parse(foundNode.InnerText);
+            return double.Parse(foundNode.InnerText, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -359,7 +359,7 @@ namespace lanvaTro2Service
                 throw new Exception("Could not locate the attribute '" + attributeName
                     + "' for the element '" + xmlNode.Name + "'");
 
-            return double.Parse(foundAttribute.Value);
+            return double.Parse(foundAttribute.Value, CultureInfo.InvariantCulture);
         }
 
         public static double GetOptionalDoubleAttributeValue(XmlNode xmlNode, string attributeName, double defaultValue)
@@ -374,7 +374,7 @@ namespace lanvaTro2Service
                 return defaultValue;
 
             // A value that does not parse returns 0.0, not the default.
-            double.TryParse(foundAttribute.Value, out defaultValue);
+            double.TryParse(foundAttribute.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out defaultValue);
 
             return defaultValue;
         }
@@ -404,7 +404,7 @@ namespace lanvaTro2Service
                 throw new Exception("Could not locate the attribute '" + attributeName
                     + "' for the element '" + foundNode.Name + "'");
 
-            return double.Parse(foundAttribute.Value);
+            return double.Parse(foundAttribute.Value, CultureInfo.InvariantCulture);
         }
 
         public static double GetOptionalDoubleAttributeValue(XmlNode rootNode, string nodeXPath, string attributeName, double defaultValue)
@@ -423,7 +423,7 @@ namespace lanvaTro2Service
             if (null == foundAttribute)
                 return defaultValue;
 
-            double.TryParse(foundAttribute.Value, out defaultValue);
+            double.TryParse(foundAttribute.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out defaultValue);
 
             return defaultValue;
         }

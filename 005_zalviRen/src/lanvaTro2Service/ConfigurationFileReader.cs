@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -444,9 +445,9 @@ namespace lanvaTro2Service
                     + xmlNode.Name
                     + "' - the node path doesn't exist.");
             }
-            // double.Parse uses the current thread culture, so the decimal and group separators it
-            // expects depend on the server's culture settings. Empty text throws FormatException.
-            return double.Parse(childNode.InnerText);
+            // double.Parse uses the invariant culture, so the decimal and group separators it
+            // expects do not depend on the server's culture settings. Empty text throws FormatException.
+            return double.Parse(childNode.InnerText, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -501,7 +502,7 @@ namespace lanvaTro2Service
                     + xmlNode.Name + "'");
             }
 
-            // Parsing follows the current culture, as in GetDoubleValue.
+            // Parsing follows the current culture.
             return double.Parse(attribute.Value);
         }
 
