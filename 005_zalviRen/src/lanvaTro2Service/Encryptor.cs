@@ -41,7 +41,7 @@ namespace lanvaTro2Service
             MemoryStream memStream = new MemoryStream();
             CryptoStream cryptoWrite = new CryptoStream (memStream,encryptor,CryptoStreamMode.Write);   
 
-            byte[] bytes = Encoding.ASCII.GetBytes(stringToEncrypt);
+            byte[] bytes = Encoding.UTF8.GetBytes(stringToEncrypt);
                 
             cryptoWrite.Write(bytes,0,bytes.Length);
             cryptoWrite.FlushFinalBlock();
@@ -60,16 +60,16 @@ namespace lanvaTro2Service
             MemoryStream memStream = new MemoryStream(encryptedBytes);
             CryptoStream cryptoRead = new CryptoStream (memStream,decryptor,CryptoStreamMode.Read);          
 
-            StringBuilder outString = new StringBuilder();
+            MemoryStream outBytes = new MemoryStream();
 			
             int bytes = cryptoRead.ReadByte();
             while (bytes != -1)
             {
-                outString.Append((char)bytes);
+                outBytes.WriteByte((byte)bytes);
                 bytes = cryptoRead.ReadByte();
             }
 
-            return outString.ToString();           
+            return Encoding.UTF8.GetString(outBytes.ToArray());           
         }
 
         private void Initialise()
