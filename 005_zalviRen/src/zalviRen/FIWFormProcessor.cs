@@ -321,6 +321,7 @@ namespace zalviRen
             if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["BypassSSLValidation"]) && ConfigurationManager.AppSettings["BypassSSLValidation"].ToLower() == "true")
             {
                 //Checks SSL certificates against the platform's standard policy. Useful when using an NTLM proxy server
+                System.Net.ServicePointManager.ServerCertificateValidationCallback -= new System.Net.Security.RemoteCertificateValidationCallback(ValidateRemoteCertificate);
                 System.Net.ServicePointManager.ServerCertificateValidationCallback += new System.Net.Security.RemoteCertificateValidationCallback(ValidateRemoteCertificate);
             }
             return lanvaTro2.FindMultiRecords(query);
@@ -336,6 +337,7 @@ namespace zalviRen
             if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["BypassSSLValidation"]) && ConfigurationManager.AppSettings["BypassSSLValidation"].ToLower() == "true")
             {
                 //Checks SSL certificates against the platform's standard policy. Useful when using an NTLM proxy server
+                System.Net.ServicePointManager.ServerCertificateValidationCallback -= new System.Net.Security.RemoteCertificateValidationCallback(ValidateRemoteCertificate);
                 System.Net.ServicePointManager.ServerCertificateValidationCallback += new System.Net.Security.RemoteCertificateValidationCallback(ValidateRemoteCertificate);
             }
             return lanvaTro2.DeleteRecords(query);
@@ -351,6 +353,7 @@ namespace zalviRen
             if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["BypassSSLValidation"]) && ConfigurationManager.AppSettings["BypassSSLValidation"].ToLower() == "true")
             {
                 //Checks SSL certificates against the platform's standard policy. Useful when using an NTLM proxy server
+                System.Net.ServicePointManager.ServerCertificateValidationCallback -= new System.Net.Security.RemoteCertificateValidationCallback(ValidateRemoteCertificate);
                 System.Net.ServicePointManager.ServerCertificateValidationCallback += new System.Net.Security.RemoteCertificateValidationCallback(ValidateRemoteCertificate);
             }
             return lanvaTro2.OutputRecords(query);
