@@ -35,6 +35,7 @@ namespace zalviRen
 
         protected override void OnInit(EventArgs e)
         {
+            this.Controls.Add(WarningPanel);
             this.Controls.Add(InfoPanel);
             base.OnInit(e);
         }
