@@ -270,13 +270,22 @@ namespace lanvaTro2IIS6Config
                         continue;
 
                     // check if we belong to the given site.
-                    using (DirectoryEntry root = site.Children.Find("ROOT", "IIsWebVirtualDir"))
+                    try
                     {
-                        // Sites are matched by the ROOT AppFriendlyName set in CreateWebsite, not
-                        // by ServerComment as FindNamedWebsite does.
-                        string name = root.InvokeGet("AppFriendlyName").ToString();
+                        using (DirectoryEntry root = site.Children.Find("ROOT", "IIsWebVirtualDir"))
+                        {
+                            // Sites are matched by the ROOT AppFriendlyName set in CreateWebsite, not
+                            // by ServerComment as FindNamedWebsite does.
+                            object friendlyName = root.InvokeGet("AppFriendlyName");
+                            string name = friendlyName == null ? null : friendlyName.ToString();
 			            if (name != c_websiteName)
 				            continue;
+                        }
+                    }
+                    catch (Exception /* e */)
+                    {
+                        // Sites without a readable ROOT name are not ours and are skipped.
+                        continue;
                     }
 
                     // remove the website
