@@ -32,8 +32,13 @@ namespace lanvaTro2IIS7Config
                 m_b32 = false;
             }
 
-            // If neither key exists, key is null and this throws out of the constructor, which
+            // If neither key exists, this throws out of the constructor, which
             // ExecSafe does not cover.
+            if (key == null)
+            {
+                throw new Exception("findIT S2 registry key not found");
+            }
+
             m_path = key.GetValue(null).ToString();
 
             if (!Directory.Exists(m_path))
