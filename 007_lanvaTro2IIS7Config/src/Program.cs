@@ -49,13 +49,15 @@ namespace lanvaTro2IIS7Config
                                 throw new ArgumentException("Invalid port: " + args[2]);
                             }
                             bool b32;
-                            // Only "x86" and "x64" are accepted here. "x86" selects 32-bit mode
+                            // "32"/"x86" and "64"/"x64" are accepted here. "32" or "x86" selects 32-bit mode
                             // for the main pool.
                             switch (args[3])
                             {
+                                case "32":
                                 case "x86":
                                     b32 = true;
                                     break;
+                                case "64":
                                 case "x64":
                                     b32 = false;
                                     break;
