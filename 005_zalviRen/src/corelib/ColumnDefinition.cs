@@ -173,7 +173,7 @@ namespace corelib
 			// Width and collation reach only string columns, width alone reaches binary columns,
 			// and precision, radix and scale reach only DECIMAL and NUMERIC. So Create("n", "int",
 			// 10) gives an IntColumn with width 0.
-			type = type.ToUpper();
+			type = type.ToUpperInvariant();
 			switch(type) {
 			case "BIT": return new BitColumn(name, options);
 			case "TINYINT": return new TinyIntColumn(name, options);
