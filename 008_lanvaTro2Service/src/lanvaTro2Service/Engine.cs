@@ -213,12 +213,13 @@ namespace lanvaTro2Service
                     m_alternateTightSettings.NationalityOfData = (m_engineTight.Settings.NationalityOfData == Country.countryUK ? Country.countryUnknown : Country.countryUK);
                 }
             }
-            catch (System.Runtime.InteropServices.COMException)
+            catch (System.Runtime.InteropServices.COMException ex)
             {
                 ErrorLog log = new ErrorLog();
                 
-                // Reports only what the engines recorded in LastError. When both failed, the tight
-                // error is the one left in ServiceError.
+                // Reports what the engines recorded in LastError, or the exception itself when
+                // neither recorded anything. When both failed, the tight error is the one left in
+                // ServiceError.
                 if (m_engineLoose != null && !String.IsNullOrEmpty(m_engineLoose.LastError))
                 {
                     Configuration.AddError("matchIT Engine Error (Loose) - See findIT S2 Event Log for more details.");
@@ -233,6 +234,12 @@ namespace lanvaTro2Service
                     log.LogError("matchIT Engine Error (Tight)", new Exception(m_engineTight.LastError), ErrorLog.ErrorType.Error);
 
                     Service1.ServiceError = m_engineTight.LastError;
+                }
+
+                if ((m_engineLoose == null || String.IsNullOrEmpty(m_engineLoose.LastError)) && (m_engineTight == null || String.IsNullOrEmpty(m_engineTight.LastError)))
+                {
+                    Configuration.AddError(String.Format("An error occurred initialising the matchIT engine for Data Source ID '{0}' - See findIT S2 Event Log for more details.", ds.DataSourceID));
+                    log.LogError("Engine Initialisation Error", ex, ErrorLog.ErrorType.Error);
                 }
 
                 // After a failed setup the handles return null, so callers must check them before
