@@ -216,6 +216,9 @@ namespace lanvaTro2Service
 			public void Generate(IDataReader rdr, ref bool errorRecordsFlag)
 			{
 				m_dbObj.StartKeyGeneration(m_destinationTable);
+				int processedCount = 0;
+				try
+				{
 				while (rdr.Read())
 				{
 					// Blocks until some worker is free. The returned index matches the worker's
@@ -226,7 +229,8 @@ namespace lanvaTro2Service
 					m_bgThreads[signal].Generate(fields);
 
 					s_bulkGenerateProcessedCount++;
-					if (s_bulkGenerateProcessedCount % 1000 == 0)
+					processedCount++;
+					if (processedCount % 1000 == 0)
 					{
 						// Every 1000 rows it waits for all workers to go idle, so the logged count
 						// covers only finished rows and a restart can resume from that offset. For
@@ -243,6 +247,9 @@ namespace lanvaTro2Service
 					}
 				}
 
+				}
+				finally
+				{
 				// The end event stops all workers. Finish then joins them, so every queued row has
 				// been written before the run completes.
 				m_endEvent.Set();
@@ -251,6 +258,8 @@ namespace lanvaTro2Service
 				{
 					thread.Finish();
 				}	
+
+				}
 
 				if (s_bulkGenerateIsCancelled)
 				{
@@ -524,6 +533,7 @@ namespace lanvaTro2Service
 							using (IDataReader rdr = dbObj.GetRecords(uniqueIDs, 0))
 							{
 								Boolean ErrorRecordsFlag = false;
+								s_bulkGenerateIsCancelled = false;
 								BulkGenerator bg = new BulkGenerator(dbObj, datasource, datasource.DeltaKeysTable);								
 								bg.Generate(rdr, ref ErrorRecordsFlag);
 							}	
