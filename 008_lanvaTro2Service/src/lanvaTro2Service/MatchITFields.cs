@@ -130,6 +130,7 @@ namespace lanvaTro2Service
 		/// </summary>
 
 		private static bool m_fieldsLoaded = false;
+		private static readonly object m_fieldsLock = new object();
 		/// <summary>
 		/// Keys are always the lower-cased field name, while MatchITField.Name keeps the casing of
 		/// the constant. Any lookup must lower-case its input first, as the methods below do. This
@@ -203,6 +204,8 @@ namespace lanvaTro2Service
 		/// </summary>
 		private static void InitialiseFields()
 		{
+			lock (m_fieldsLock)
+			{
 			if (m_fieldsLoaded)
 				return;
 
@@ -312,6 +315,7 @@ namespace lanvaTro2Service
 
             // Set last, so that a partly built table is never treated as complete.
             m_fieldsLoaded = true;
+			}
 		}
 
 		/// <summary>
