@@ -116,10 +116,10 @@ namespace lanvaTro2Service
             {              
               results.AppendLine("<results>");
               results.AppendLine(String.Format("<resultcode>{0}</resultcode>", 0));
-              // The raw input is inserted here without escaping.
-              results.AppendLine(String.Format("<data>{0}</data>", inputdata));  
+              // The raw input is inserted here with XML escaping.
+              results.AppendLine(String.Format("<data>{0}</data>", System.Security.SecurityElement.Escape(inputdata)));  
               results.AppendLine("<count>0</count>");
-              results.AppendLine(String.Format("<warning>An error occurred - {0}</warning>", e.Message));                       
+              results.AppendLine(String.Format("<warning>An error occurred - {0}</warning>", System.Security.SecurityElement.Escape(e.Message)));                       
               results.AppendLine("<matches></matches>");
               results.AppendLine("<elapse>0</elapse>");
               results.AppendLine("</results>");
