@@ -223,6 +223,8 @@ namespace Tests.MatchingService
             {
                 service.EnableService(false);
             }
+            // A delete that fails before the database answers says why, as a search does.
+            Assert.Contains("<warning>Configuration Status Inactive</warning>", service.DeleteRecords("<contact specificdatasourcenumber='0' uniquerefs='1,2' />"));
         }
     }
 }

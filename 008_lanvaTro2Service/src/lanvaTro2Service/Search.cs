@@ -207,9 +207,8 @@ namespace lanvaTro2Service
         /// <returns></returns>
         public string DeleteMultipleRecords(string InputData)
         {
-            // Unlike search, the reply is whatever the database object returns. The failure XML
-            // built in the catch is stored in searchFields and never returned, so an error comes
-            // back as an empty string.
+            // Unlike search, a successful reply is whatever the database object returns. On an
+            // error the failure XML built in the catch is returned.
             int qStart = Environment.TickCount;
             String returnVal = "";
             using (SearchFields searchFields = new SearchFields(InputData))
@@ -243,6 +242,7 @@ namespace lanvaTro2Service
                     searchFields.ResultCode = 0;
                     searchFields.Warnings.Add(e.Message);
                     this.GenerateResultsXML(false, searchFields, m_multisearch);
+                    returnVal = searchFields.SearchResults;
                 }
                 return returnVal;
             }
@@ -286,6 +286,7 @@ namespace lanvaTro2Service
                     searchFields.ResultCode = 0;
                     searchFields.Warnings.Add(e.Message);
                     this.GenerateResultsXML(false, searchFields, m_multisearch);
+                    returnVal = searchFields.SearchResults;
                 }
                 return returnVal;
             }
@@ -331,6 +332,7 @@ namespace lanvaTro2Service
                     searchFields.ResultCode = 0;
                     searchFields.Warnings.Add(e.Message);
                     this.GenerateResultsXML(false, searchFields, m_multisearch);
+                    returnVal = searchFields.SearchResults;
                 }
                 return returnVal;
             }
@@ -494,10 +496,8 @@ namespace lanvaTro2Service
                     string value = fld.passThroughName;
                     if (value != "")
                     {
-                        // The passthrough values come from Record2, which holds the last row read
-                        // and not this result row, so every match node carries the same
-                        // passthrough values.
-                        sb.AppendFormat("{0}=\"{1}\" ", name, value + ":" + sFields.Record2.GetPassThroughValue(value));
+                        // The passthrough values come from this result row.
+                        sb.AppendFormat("{0}=\"{1}\" ", name, Utils.EscapeString(value + ":" + row[value].ToString()));
                         passThroughNum++;
                     }
                 }
@@ -608,8 +608,8 @@ namespace lanvaTro2Service
             // Warnings?
             foreach (string warn in sfields.Warnings)
             {
-                // Warning text, including exception messages, is inserted without escaping.
-                xmlResults.AppendLine(String.Format("<warning>{0}</warning>", warn));
+                // Warning text, including exception messages, is escaped before insertion.
+                xmlResults.AppendLine(String.Format("<warning>{0}</warning>", Utils.EscapeString(warn)));
             }
             xmlResults.Append("<matches>");
  	            if (Success)
