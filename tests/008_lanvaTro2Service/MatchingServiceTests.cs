@@ -23,6 +23,17 @@ namespace Tests.MatchingService
 
         internal static string SampleConfig { get { return Path.Combine(s_install, "config", "lanvaTro2Configuration.xml"); } }
 
+        /// <summary>The encrypted administrative password, set in the service's settings (as Web.config sets it) on each read.</summary>
+        internal static string AdminPassword { get { return SetAdminPassword(new Encryptor().Encrypt("secret")); } }
+
+        private static string SetAdminPassword(string password)
+        {
+            NameValueCollection settings = ConfigurationManager.AppSettings;
+            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(settings, false);
+            settings["adminPassword"] = password;
+            return password;
+        }
+
         private static string InstallSample()
         {
             string root = AppDomain.CurrentDomain.BaseDirectory;
@@ -45,7 +56,7 @@ namespace Tests.MatchingService
             Service1.ServiceError = null;
             Service1 service = new Service1();
             service.EnableService(false);
-            service.LoadConfiguration(SampleConfig, null);
+            service.LoadConfiguration(SampleConfig, AdminPassword);
             return service;
         }
 
@@ -91,23 +102,17 @@ namespace Tests.MatchingService
         [Fact]
         public void AdminPasswordMustMatchTheConfiguredOne()
         {
-            NameValueCollection settings = ConfigurationManager.AppSettings;
-            PropertyInfo readOnly = typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance);
-            string password = new Encryptor().Encrypt("secret");
-            readOnly.SetValue(settings, false);
-            settings["adminPassword"] = password;
-            try
-            {
-                Service1 service = new Service1();
-                Assert.True(service.ValidateAdmin(password));
-                Assert.False(service.ValidateAdmin(new Encryptor().Encrypt("guess")));
-                Assert.False(service.LoadConfiguration(SampleConfig, "guess"));
-                Assert.Equal("Invalid administrative password supplied!", service.GetLastError());
-            }
-            finally
-            {
-                settings.Remove("adminPassword");
-            }
+            Service1 service = new Service1();
+            string password = AdminPassword;
+            Assert.True(service.ValidateAdmin(password));
+            Assert.False(service.ValidateAdmin(new Encryptor().Encrypt("guess")));
+            Assert.False(service.LoadConfiguration(SampleConfig, "guess"));
+            Assert.Equal("Invalid administrative password supplied!", service.GetLastError());
+
+            // With no password configured, no admin call passes.
+            SetAdminPassword(null);
+            Assert.False(service.ValidateAdmin(null));
+            Assert.False(service.LoadConfiguration(SampleConfig, null));
         }
 
         [Fact]
@@ -115,10 +120,10 @@ namespace Tests.MatchingService
         {
             Service1 service = new Service1();
 
-            Assert.False(service.LoadConfiguration(Path.Combine(s_install, "missing.xml"), null));
+            Assert.False(service.LoadConfiguration(Path.Combine(s_install, "missing.xml"), AdminPassword));
             Assert.Contains("There is an error with the Configuration File.  See findIT S2 Event Log for more details.", service.ConfigurationErrorList());
 
-            Assert.False(service.LoadConfiguration(SampleConfig, null));
+            Assert.False(service.LoadConfiguration(SampleConfig, AdminPassword));
             List<string> errors = service.ConfigurationErrorList();
             Assert.Equal("There is an error with one of your connection for the datasource Contacts", errors[0]);
             Assert.Equal("There is an error with one of your connection for the datasource Accounts", errors[1]);

@@ -25,7 +25,7 @@ namespace Tests.MatchingService
                 key.SetValue("", Path.GetDirectoryName(Path.GetDirectoryName(s_config)));
             Service1.ServiceError = null;
             Service1 service = new Service1();
-            service.LoadConfiguration(s_config, null);
+            service.LoadConfiguration(s_config, MatchingServiceTests.AdminPassword);
             service.EnableService(enabled);
         }
 

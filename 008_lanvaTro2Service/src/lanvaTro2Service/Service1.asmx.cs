@@ -142,6 +142,8 @@ namespace lanvaTro2Service
 		[WebMethod]
         public void EnableService(bool status)
 		{
+			if (status)
+				Initialise();
 			Configuration.Status = status;
 			s_initialised = status;
 		}
@@ -269,6 +271,8 @@ namespace lanvaTro2Service
         public List<string> GetDatasourcesWithKeys()
         {
             List<string> result = new List<string>();
+
+            Initialise();
 
             foreach (DataSource dataSource in Configuration.Datasources)
             {
@@ -574,7 +578,7 @@ namespace lanvaTro2Service
 		{
 			if (String.IsNullOrEmpty(ConfigurationManager.AppSettings["adminPassword"]) == true)
 			{
-				return true;
+				return false;
 			}
             try
             {
