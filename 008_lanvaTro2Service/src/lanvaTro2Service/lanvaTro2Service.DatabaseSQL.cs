@@ -896,7 +896,7 @@ namespace lanvaTro2Service
 					foreach (DataSource.Table tbl in m_datasource.SourceTables)
 					{
 						StringBuilder deleteStmt = new StringBuilder();
-						deleteStmt.AppendFormat("DELETE FROM [{0}].[{1}] WHERE " + tbl.UniqueRef + " IN " + idClause, tbl.Schema, tbl.Name);
+						deleteStmt.AppendFormat("DELETE FROM [{0}].[{1}].[{2}] WHERE " + tbl.UniqueRef + " IN " + idClause, GetDatabaseName(tbl), tbl.Schema, tbl.Name);
 
 						debugSql = deleteStmt.ToString();
 						ExecuteNonQuery(debugSql);
@@ -1003,7 +1003,7 @@ namespace lanvaTro2Service
 
 				string idClause = "(" + FormatInClauseArguments(uniqueIDs) + ")";
 
-				string whereClause = " WHERE " + sourceDataTable.UniqueRef + " IN " + idClause;
+				string whereClause = string.Format(" WHERE [{0}].[{1}].[{2}].", GetDatabaseName(sourceDataTable), sourceDataTable.Schema, sourceDataTable.Name) + sourceDataTable.UniqueRef + " IN " + idClause;
 
 				rowsAffected = (int)ExecuteScalar("SELECT COUNT(*) FROM " + tableStmt.ToString() + whereClause);
 
@@ -1018,7 +1018,7 @@ namespace lanvaTro2Service
 
 					setClause = setClause.Substring(0,setClause.Length-2);
 
-					ExecuteNonQuery("UPDATE " + tableStmt.ToString() + setClause + whereClause);
+					ExecuteNonQuery(string.Format("UPDATE [{0}].[{1}].[{2}]", GetDatabaseName(sourceDataTable), sourceDataTable.Schema, sourceDataTable.Name) + setClause + " FROM " + tableStmt.ToString() + whereClause);
 				}
 			}
 			catch(Exception e)
@@ -1164,10 +1164,10 @@ namespace lanvaTro2Service
 				DateTime lastUpdateTime = Convert.ToDateTime(lastUpdate);
 				DateTime newDateTime = lastUpdateTime.AddSeconds(m_datasource.KeysSyncSettings.dateOffsetSeconds);
 
-				lastUpdate = newDateTime.ToString(Thread.CurrentThread.CurrentUICulture.DateTimeFormat);
+				string cutOff = newDateTime.ToString(Thread.CurrentThread.CurrentCulture.DateTimeFormat);
 
 				string s = string.Format("INSERT INTO [{0}].[{1}].[{2}] (UniqueID, TableName) SELECT distinct t1.[{3}],'{4}' FROM [{7}].[{4}] t1 WHERE [{5}] > CAST('{6}' AS DATETIME) and not exists (select 1 from [{0}].[{1}].[{2}] t2 where t1.[{3}]=t2.UniqueID and '{4}'=t2.TableName)", 
-											GetDatabaseName(m_datasource.UpdatesTable), m_datasource.UpdatesTable.Schema, m_datasource.UpdatesTable.Name, table.UniqueRef, table.Name, table.SyncColumn, lastUpdate, table.Schema);
+											GetDatabaseName(m_datasource.UpdatesTable), m_datasource.UpdatesTable.Schema, m_datasource.UpdatesTable.Name, table.UniqueRef, table.Name, table.SyncColumn, cutOff, table.Schema);
 
 				ExecuteNonQuery(s);
 			}
@@ -1218,8 +1218,8 @@ namespace lanvaTro2Service
 		{
 			string idColumnDataType = null;
 
-			string sql = string.Format(@"select DATA_TYPE from INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = '{0}' AND COLUMN_NAME = '{1}';", tbl.Name, tbl.UniqueRef);
-			string sql2 = string.Format(@"select CHARACTER_MAXIMUM_LENGTH from INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = '{0}' AND COLUMN_NAME = '{1}';", tbl.Name, tbl.UniqueRef);
+			string sql = string.Format(@"select DATA_TYPE from [{2}].INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = '{0}' AND COLUMN_NAME = '{1}';", tbl.Name, tbl.UniqueRef, GetDatabaseName(tbl));
+			string sql2 = string.Format(@"select CHARACTER_MAXIMUM_LENGTH from [{2}].INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = '{0}' AND COLUMN_NAME = '{1}';", tbl.Name, tbl.UniqueRef, GetDatabaseName(tbl));
 			string dataType = ExecuteScalar(sql).ToString();
 			string maxLength = ExecuteScalar(sql2).ToString();
 
