@@ -373,7 +373,7 @@ namespace lanvaTro2Site
         /// returns an empty list. A service failure returns one suggestion that carries the error
         /// text, so the user sees it in the dropdown.
         /// </summary>
-        [WebMethod, ScriptMethod]
+        [WebMethod(EnableSession = true), ScriptMethod]
         public static string[] GetTypeDown(string prefixText, int count, string contextKey)
         {
             string[] sresult;
