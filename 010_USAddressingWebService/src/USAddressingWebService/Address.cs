@@ -452,9 +452,11 @@ namespace USAddressingWebService
 
             // Check if strret pos is zero, again we wont check for it.
             if (this.m_streetPos != 0 &&
-                this.m_predirOrStreet)
+                (this.m_predirOrStreet ||
+                (this.m_inputPredir == "Z" && this.m_predirPos < this.m_streetPos)))
             {
-                // The street position is the same as the predir position.
+                // The street position is the same as the predir position, or no direction was
+                // found at a predir position before the street position.
                 // If no direction was found ("Z"), the street starts at the predir position,
                 // otherwise it starts right after the direction.
                 if (this.m_inputPredir == "Z")
