@@ -378,7 +378,7 @@ namespace USAddressingWebService
 
                 int count = (int)m_res.getCount();
 
-                for (short i = 0; i < count; i++)
+                for (int i = 0; i < count; i++)
                 {
                     string city = m_res.getField((uint)i, "Locality");
 
@@ -1578,7 +1578,7 @@ namespace USAddressingWebService
                     sb.AppendLine("<results>");
                     List<string[]> itemsFound = new List<string[]>();
 
-                    for (short i = 0; i < numResults; i++)
+                    for (int i = 0; i < numResults; i++)
                     {
                         string zip = m_res.getField((uint)i, "PostalCode");
                         string city = m_res.getField((uint)i, "Locality");
@@ -1602,7 +1602,7 @@ namespace USAddressingWebService
                             {
                                 sb.AppendLine(string.Format("<zipCityState zip=\"{0}\" city=\"{1}\" state=\"{2}\" />", Utils.EscapeString(zip), Utils.EscapeString(city), Utils.EscapeString(state)));
 
-                                count = i;
+                                count = (short)Math.Min(i, (int)short.MaxValue);
                             }
                         }
 
@@ -1701,7 +1701,7 @@ namespace USAddressingWebService
                 int numResults = (int)m_res.getCount();
                 // Stops after count distinct Address1 values or at the end of the results,
                 // whichever comes first.
-                for (short i = 0; m_displayVals.Count < count && i < numResults; i++)
+                for (int i = 0; m_displayVals.Count < count && i < numResults; i++)
                 {
                     string newAddress = m_res.getField((uint)i, "Address1");
                     if (!m_displayVals.Contains(newAddress))
