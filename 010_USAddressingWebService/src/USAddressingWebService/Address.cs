@@ -407,10 +407,10 @@ namespace USAddressingWebService
             if (this.m_streetPos != 0)
             {
                 /***** Setup Variables *****/
-                string metersoutheast = "SOUTH";
-                string metersouth = "NORTH";
-                string metersouthwest = "WEST";
-                string meterseast = "EAST";
+                string south = "SOUTH";
+                string north = "NORTH";
+                string west = "WEST";
+                string east = "EAST";
                 // "Z" means no direction was found; ParseInputStreet checks for this exact value.
                 this.m_inputPredir = "Z";
 
@@ -422,10 +422,10 @@ namespace USAddressingWebService
 
                     // Make sure the direction is matching the input
                     if (inputVal.Length > 0 &&
-                        (metersouth.ToLower().StartsWith(inputVal.ToLower()) ||
-                        metersoutheast.ToLower().StartsWith(inputVal.ToLower()) ||
-                        meterseast.ToLower().StartsWith(inputVal.ToLower()) ||
-                        metersouthwest.ToLower().StartsWith(inputVal.ToLower())))
+                        (north.ToLower().StartsWith(inputVal.ToLower()) ||
+                        south.ToLower().StartsWith(inputVal.ToLower()) ||
+                        east.ToLower().StartsWith(inputVal.ToLower()) ||
+                        west.ToLower().StartsWith(inputVal.ToLower())))
                     {
                         // If there is a direct match, set the input predir
                         this.m_inputPredir = this.m_inputAddressArray[this.m_predirPos].Substring(0, 1);
