@@ -1602,7 +1602,7 @@ namespace USAddressingWebService
                             {
                                 sb.AppendLine(string.Format("<zipCityState zip=\"{0}\" city=\"{1}\" state=\"{2}\" />", Utils.EscapeString(zip), Utils.EscapeString(city), Utils.EscapeString(state)));
 
-                                count = (short)Math.Min(i, (int)short.MaxValue);
+                                count = (short)Math.Min(i, short.MaxValue);
                             }
                         }
 
