@@ -306,37 +306,36 @@ namespace lanvaTro2Site
         /// <summary>
         /// Converts the service reply "city$state..." into "Town:city;Region:state". A token of
         /// "Multiple" leaves that value blank so the user chooses. With fewer than two tokens, for
-        /// example an error text, the result is "Town:;Region:". The variable names are swapped
-        /// relative to the keys they hold.
+        /// example an error text, the result is "Town:;Region:".
         /// </summary>
         private string LookupCityState(string zipcode, string sessid)
         {
             string city_state = GetCityState(zipcode, sessid);
             string[] tokens = city_state.Split(new char[] { '$' });
-            StringBuilder returnstrTown = new StringBuilder("Region:");
-            StringBuilder returnstrCounty = new StringBuilder("Town:");
+            StringBuilder returnstrRegion = new StringBuilder("Region:");
+            StringBuilder returnstrTown = new StringBuilder("Town:");
             if (tokens.Length > 1)
             {
                 switch (tokens[0])
                 {
                     case "Multiple":
-                        returnstrCounty.Append("");
+                        returnstrTown.Append("");
                         break;
                     default:
-                        returnstrCounty.Append(tokens[0]);
+                        returnstrTown.Append(tokens[0]);
                         break;
                 }
                 switch (tokens[1])
                 {
                     case "Multiple":
-                        returnstrTown.Append("");
+                        returnstrRegion.Append("");
                         break;
                     default:
-                        returnstrTown.Append(tokens[1]);
+                        returnstrRegion.Append(tokens[1]);
                         break;
                 }
             }
-            return string.Format("{0};{1}", returnstrCounty.ToString(), returnstrTown.ToString());
+            return string.Format("{0};{1}", returnstrTown.ToString(), returnstrRegion.ToString());
         }
 
         /// <summary>
