@@ -642,9 +642,9 @@ namespace lanvaTro2Site
                                 // The code below outputs the file to your browser.
                                 byte[] bytes = File.ReadAllBytes(filePath);
                                 Response.ContentType = "text/csv";
-                                string guid = "results";
+                                string fileName = "results";
                                 // The next line sets the name of the output file.
-                                Response.AddHeader("content-disposition", "attachment; filename=" + guid + ".csv");
+                                Response.AddHeader("content-disposition", "attachment; filename=" + fileName + ".csv");
                                 Response.BufferOutput = true;
                                 Response.OutputStream.Write(bytes, 0, bytes.Length);
                                 Response.End();
@@ -690,27 +690,27 @@ namespace lanvaTro2Site
                             switch (processor.AddressingServiceSettings.AddressingServiceType)
                             {
                                 case FIWFormProcessor.AddressingServiceSettingsClass.AddressingServiceTypes.US:
-                                    FIWTextBox addresses1 = (FIWTextBox)form1.FindControl(m_txtBoxPrefix + MatchITFieldMappings.MatchITFields.Zip.ToString());
-                                    FIWTextBox addresses2 = (FIWTextBox)form1.FindControl(m_txtBoxPrefix + MatchITFieldMappings.MatchITFields.Region.ToString());
-                                    FIWTextBox addresses3 = (FIWTextBox)form1.FindControl(m_txtBoxPrefix + MatchITFieldMappings.MatchITFields.Address1.ToString());
-                                    FIWTextBox addresses4 = (FIWTextBox)form1.FindControl(m_txtBoxPrefix + MatchITFieldMappings.MatchITFields.Address2.ToString());
+                                    FIWTextBox zipBox = (FIWTextBox)form1.FindControl(m_txtBoxPrefix + MatchITFieldMappings.MatchITFields.Zip.ToString());
+                                    FIWTextBox regionBox = (FIWTextBox)form1.FindControl(m_txtBoxPrefix + MatchITFieldMappings.MatchITFields.Region.ToString());
+                                    FIWTextBox address1Box = (FIWTextBox)form1.FindControl(m_txtBoxPrefix + MatchITFieldMappings.MatchITFields.Address1.ToString());
+                                    FIWTextBox address2Box = (FIWTextBox)form1.FindControl(m_txtBoxPrefix + MatchITFieldMappings.MatchITFields.Address2.ToString());
                                     FIWTextBox addressescontrol = null;
                                     // Picks the furthest-along box in the order ZIP, Region,
                                     // Address1, Address2, stopping at the first empty one.
                                     // Validation then behaves as if that box had just been edited.
                                     // If the ZIP is empty nothing runs.
-                                    if (addresses1.Text != addresses1.Label && !string.IsNullOrEmpty(addresses1.Text))
+                                    if (zipBox.Text != zipBox.Label && !string.IsNullOrEmpty(zipBox.Text))
                                     {
-                                        addressescontrol = addresses1;
-                                        if (addresses2.Text != addresses2.Label && !string.IsNullOrEmpty(addresses2.Text))
+                                        addressescontrol = zipBox;
+                                        if (regionBox.Text != regionBox.Label && !string.IsNullOrEmpty(regionBox.Text))
                                         {
-                                            addressescontrol = addresses2;
-                                            if (addresses3.Text != addresses3.Label && !string.IsNullOrEmpty(addresses3.Text))
+                                            addressescontrol = regionBox;
+                                            if (address1Box.Text != address1Box.Label && !string.IsNullOrEmpty(address1Box.Text))
                                             {
-                                                addressescontrol = addresses3;
-                                                if (addresses4.Text != addresses4.Label && !string.IsNullOrEmpty(addresses4.Text))
+                                                addressescontrol = address1Box;
+                                                if (address2Box.Text != address2Box.Label && !string.IsNullOrEmpty(address2Box.Text))
                                                 {
-                                                    addressescontrol = addresses4;
+                                                    addressescontrol = address2Box;
                                                 }
                                             }
                                         }
@@ -1377,8 +1377,7 @@ namespace lanvaTro2Site
                 Random r1 = new Random();
                 // Ticks plus a random 0–999 gives a per-page key that the service calls and
                 // type-ahead use as context.
-                string sessid = DateTime.Now.Ticks.ToString() + r1.Next(1000).ToString();
-                hdnsessionidfield.Value = sessid;
+                hdnsessionidfield.Value = DateTime.Now.Ticks.ToString() + r1.Next(1000).ToString();
             }
             AutoCompleteExtender aceControl = (AutoCompleteExtender)form1.FindControl("aeAddress");
             if (aceControl != null)
