@@ -614,8 +614,7 @@ namespace corelib
 		{
 			byte[] bytes = Encoding.Unicode.GetBytes(xml);
 			MD5 hasher = new MD5();
-			string result = hasher.CalculateHash(bytes);
-			return result;
+			return hasher.CalculateHash(bytes);
 		}
 
 

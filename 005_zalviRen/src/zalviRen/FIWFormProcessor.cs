@@ -458,7 +458,7 @@ namespace zalviRen
                     {
                         if (!string.IsNullOrEmpty(ft.Text.Trim()) && ft.Text != ft.Label)
                         {
-                            sb.AppendFormat("{0}=\"{1}\" ", ft.MatchITField, lanvaTro2Service.Utils.EscapeString(ft.Text.ToString()));
+                            sb.AppendFormat("{0}=\"{1}\" ", ft.MatchITField, lanvaTro2Service.Utils.EscapeString(ft.Text));
                             mayContinue = true;
                         }
                         else

@@ -166,7 +166,7 @@ namespace zalviRen
                                 //  times that by 20 = 5 
                                 // we get 5 of 20 as our answer
 
-                                float calc = (float)((currentScore - minScore)) / (float)((maxScore - minScore)) * 20;
+                                float calc = (float)(currentScore - minScore) / (maxScore - minScore) * 20;
 
                                 // Math.Round on a decimal uses banker's rounding, so 2.5 becomes 2
                                 // and 3.5 becomes 4.

@@ -40,12 +40,9 @@ namespace zalviRen
 
 
             // Each named field must exist on the row's data item and be non-null, or this throws.
-            String rel = DataBinder.Eval(row.DataItem,  Score).ToString();
-            r.Score = rel;
-            String max = DataBinder.Eval(row.DataItem, MaxScore).ToString();
-            r.Maxscore = max;
-            String min = DataBinder.Eval(row.DataItem, MinScore).ToString();
-            r.Minscore = min;
+            r.Score = DataBinder.Eval(row.DataItem,  Score).ToString();
+            r.Maxscore = DataBinder.Eval(row.DataItem, MaxScore).ToString();
+            r.Minscore = DataBinder.Eval(row.DataItem, MinScore).ToString();
 
             r.RelHighStyle = HighCss;
             r.RelLowStyle = LowCss;

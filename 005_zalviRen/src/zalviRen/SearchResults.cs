@@ -89,7 +89,7 @@ namespace zalviRen
 
         private void AssignResults(XmlNode results)
         {
-            XmlNode resultsNode = results.SelectSingleNode("resultcode");
+            XmlNode resultCodeNode = results.SelectSingleNode("resultcode");
             XmlNode countNode = results.SelectSingleNode("count");
             m_resultCount = countNode.InnerText;
 
@@ -106,11 +106,9 @@ namespace zalviRen
 
             XmlNodeList xnlResults = results.SelectNodes("matches/match");
 
-            Match m;
             foreach (XmlNode xn in xnlResults)
             {
-                m = new Match(xn);
-                m_results.Add(m);
+                m_results.Add(new Match(xn));
             }
         }
 
