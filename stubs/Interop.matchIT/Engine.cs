@@ -289,8 +289,8 @@ namespace matchIT
 
         private static MatchLevel MatrixLevel(MatchingMatrix matrix, Dictionary<string, string> parts)
         {
-            bool empty1 = parts.Values.All(p => p == "BothEmpty"), oneEmpty = parts.Values.All(p => p == "BothEmpty" || p == "OneEmpty");
-            if (empty1) return MatchLevel.BothEmpty;
+            bool bothEmpty = parts.Values.All(p => p == "BothEmpty"), oneEmpty = parts.Values.All(p => p == "BothEmpty" || p == "OneEmpty");
+            if (bothEmpty) return MatchLevel.BothEmpty;
             if (oneEmpty) return MatchLevel.OneEmpty;
             return matrix.Apply(parts);
         }

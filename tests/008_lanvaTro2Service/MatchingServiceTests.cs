@@ -103,8 +103,7 @@ namespace Tests.MatchingService
         public void AdminPasswordMustMatchTheConfiguredOne()
         {
             Service1 service = new Service1();
-            string password = AdminPassword;
-            Assert.True(service.ValidateAdmin(password));
+            Assert.True(service.ValidateAdmin(AdminPassword));
             Assert.False(service.ValidateAdmin(new Encryptor().Encrypt("guess")));
             Assert.False(service.LoadConfiguration(SampleConfig, "guess"));
             Assert.Equal("Invalid administrative password supplied!", service.GetLastError());
