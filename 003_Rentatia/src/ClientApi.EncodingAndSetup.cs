@@ -45,7 +45,7 @@ namespace Rentatia
                         Connection* connection,
                         string s)
         {
-            byte* /* LPBYTE */ pByteArray = (byte*)null;
+            byte* /* LPBYTE */ pByteArray = null;
             byte[] bytes;
 
             if (s != null)
@@ -120,15 +120,15 @@ namespace Rentatia
                         int hConnection,
                         string pools)
         {
-            EncodingInfo* encodingInfo = (EncodingInfo*)null;
-            byte* /* LPBYTE */ pPools = (byte*)null;
+            EncodingInfo* encodingInfo = null;
+            byte* /* LPBYTE */ pPools = null;
             int iCodePage;
 
             //
             // convert string parameters into LPSTR
             //
             if (pools != null)
-                pPools = _StringToByteArray((Connection*)null, pools);
+                pPools = _StringToByteArray(null, pools);
 
             iCodePage = Module1.McGetPoolCodePage(hConnection, (sbyte*)pPools);
 
@@ -212,17 +212,17 @@ namespace Rentatia
             int iReturn = 0;
             byte* /* LPBYTE */ pName, pValue;
 
-            pName = (byte*)null;
-            pValue = (byte*)null;
+            pName = null;
+            pValue = null;
 
             //
             // convert string parameters into LPSTR
             //
             if (name != null)
-                pName = _StringToByteArray((Connection*)null, name);
+                pName = _StringToByteArray(null, name);
 
             if (value != null)
-                pValue = _StringToByteArray((Connection*)null, value);
+                pValue = _StringToByteArray(null, value);
 
             iReturn = Module1.McSetParam(paramID, (sbyte*)pName, (sbyte*)pValue);
 

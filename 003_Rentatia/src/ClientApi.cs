@@ -50,7 +50,7 @@ namespace Rentatia
             //
             if (pByteArray != null)
             {
-                Module1.jg((void*)pByteArray);
+                Module1.jg(pByteArray);
             }
         }
 
@@ -80,7 +80,7 @@ namespace Rentatia
                 }
                 // The list block is released only after its strings, because the strings are
                 // reached through it.
-                Module1.HeapFree(hHeap, 0u, (void*)ppList);
+                Module1.HeapFree(hHeap, 0u, ppList);
             }
         }
 
@@ -98,7 +98,7 @@ namespace Rentatia
                         void* /* HANDLE */ hHeap,
                         string[] pStrArr)
         {
-            sbyte** /* LPSTR * */ psPointerList = (sbyte**)null;
+            sbyte** /* LPSTR * */ psPointerList = null;
             string s = null;
 
             if (pStrArr != null)
@@ -454,14 +454,14 @@ namespace Rentatia
             int iReturn = 0;
             byte* /* LPBYTE */ pConfigurationFile;
 
-            pConfigurationFile = (byte*)null;
+            pConfigurationFile = null;
 
             //
             // convert string parameters into LPSTR
             //
             if (configurationFile != null)
                 pConfigurationFile = _StringToByteArray(
-                                (Connection*)null,
+                                null,
                                 configurationFile);
 
             // The buffer must stay allocated until this call returns, so it is released only
@@ -498,18 +498,18 @@ namespace Rentatia
             Connection* connection;
             byte* /* LPBYTE */ pPoolName, pUserName;
 
-            hConnection = (void*)null;
-            pPoolName = (byte*)null;
-            pUserName = (byte*)null;
+            hConnection = null;
+            pPoolName = null;
+            pUserName = null;
 
             //
             // convert string parameters into LPSTR
             //
             if (poolName != null)
-                pPoolName = _StringToByteArray((Connection*)null, poolName);
+                pPoolName = _StringToByteArray(null, poolName);
 
             if (userName != null)
-                pUserName = _StringToByteArray((Connection*)null, userName);
+                pUserName = _StringToByteArray(null, userName);
 
             // Both name buffers are freed only after McConnect returns, because the library reads
             // them during the call.
@@ -533,7 +533,7 @@ namespace Rentatia
                 //
                 // allocate the structure on the process heap.
                 //
-                connection = (Connection*)Module1.@new((uint)8);
+                connection = (Connection*)Module1.@new(8);
 
                 //
                 // set the api handle
@@ -550,7 +550,7 @@ namespace Rentatia
             {
                 // On failure nothing is allocated, so the caller receives 0 and must not call
                 // Disconnect with it.
-                connection = (Connection*)null;
+                connection = null;
             }
 
             return (int)connection;
@@ -578,7 +578,7 @@ namespace Rentatia
             _DestroyEncodingInfo(connection->encodingInfoHandle);
 
             // After this call the handle refers to freed memory and must not be used again.
-            Module1.delete((void*)connection);
+            Module1.delete(connection);
         }
 
         /// <summary>
@@ -637,7 +637,7 @@ namespace Rentatia
             Connection* connection;
             byte* /* LPBYTE */ pPools;
 
-            pPools = (byte*)null;
+            pPools = null;
             connection = (Connection*)handle;
             //
             // convert string parameters into LPSTR
@@ -703,12 +703,12 @@ namespace Rentatia
             short iWSize;
             Connection* connection;
 
-            psSelect = (sbyte**)null;
-            psWhere = (sbyte**)null;
-            psData = (sbyte**)null;
-            psHits = (sbyte**)null;
-            iSSize = (short)0;
-            iWSize = (short)0;
+            psSelect = null;
+            psWhere = null;
+            psData = null;
+            psHits = null;
+            iSSize = 0;
+            iWSize = 0;
 
             //
             // get the process heap
