@@ -589,13 +589,10 @@ namespace Rentatia
         {
             // Reads the library's error number through its location pointer. The value reflects
             // the most recent failing call.
-            int iErrorNumber = 0;
             //
             // call direct, as this DLL call is safe even if McStartup hasn't been called
             //
-            int* errlocation = Module1.__mc_errno_location();
-            iErrorNumber = *errlocation;
-            return iErrorNumber;
+            return *Module1.__mc_errno_location();
         }
 
         /// <summary>

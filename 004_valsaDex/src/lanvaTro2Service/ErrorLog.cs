@@ -167,10 +167,7 @@ namespace lanvaTro2Service
         private string GetLogNameFromSource(string source, string machineName)
         {
 
-            string logName
-                = EventLog.LogNameFromSourceName(source, machineName);
-
-            return logName;
+            return EventLog.LogNameFromSourceName(source, machineName);
         }
 
         /// <summary>

@@ -137,8 +137,7 @@ namespace valsaDex
             }
 
             // Get a list of all the fields available in the dataset
-            const int timeoutInSeconds = timeoutInSeconds_;
-            this.allAvailableFields_ = ClientApi.Columns(this.handle_, timeoutInSeconds);
+            this.allAvailableFields_ = ClientApi.Columns(this.handle_, timeoutInSeconds_);
             // An empty column list throws. After this, CommonSearch relies on the output length
             // matching this array.
             if (this.allAvailableFields_.Length == 0)
@@ -248,14 +247,13 @@ namespace valsaDex
             )
         {
             // Perform the search operation and get the results.
-            const int timeoutInSeconds = timeoutInSeconds_;
             string[] output = ClientApi.Search(
                                     this.handle_,
                                     (int)searchType,
                                     this.allAvailableFields_,
                                     inputFields,
                                     inputData,
-                                    timeoutInSeconds
+                                    timeoutInSeconds_
                                 );
             // The output is mapped to field names by position, so any mismatch in length would
             // misalign every value.

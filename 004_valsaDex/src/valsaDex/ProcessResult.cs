@@ -57,8 +57,7 @@ namespace valsaDex
             uint count = processResult.getCount();
             for (uint itemIndex=0; (itemIndex < count) && (itemIndex < m_maxResults); itemIndex++)
             {
-                ProcessResultItem item = new ProcessResultItem(processResult, itemIndex);
-                ResultItems.Add(item);
+                ResultItems.Add(new ProcessResultItem(processResult, itemIndex));
             }
         }
 

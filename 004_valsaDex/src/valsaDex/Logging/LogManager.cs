@@ -173,8 +173,7 @@ namespace valsaDex.Logging
                     }
                     // Only the first line is read, so the age of the log is the time of its oldest
                     // entry.
-                    LogItem logItem = new LogItem(logReader.ReadLine());
-                    m_firstLogTime = logItem.LogTime;
+                    m_firstLogTime = new LogItem(logReader.ReadLine()).LogTime;
                 }
             }
             catch (Exception ex)
@@ -415,20 +414,20 @@ namespace valsaDex.Logging
             try
             {
                 // The copy is taken while s_logSync is held, and only the copy is zipped.
-                string logFilePath = String.Format("{0}.tmp", m_logFile.FullName);
+                string tempFilePath = String.Format("{0}.tmp", m_logFile.FullName);
                 // The time stamp gives each archive its own name, for example
                 // "InternationalAddressVerify.log_05032014_142530.zip"; two archives in the same
                 // second would go into the same zip.
                 string zipPath = Path.Combine(m_logFile.Directory.FullName, String.Format("{0}_{1}.zip", m_logFile.Name, DateTime.Now.ToString("ddMMyyyy_HHmmss")));
 
                 //Copy the log to a temporary file in case the user is trying to log items as we archive.
-                m_logFile.CopyTo(logFilePath);
+                m_logFile.CopyTo(tempFilePath);
 
                 //Zip the log file up.
-                CreateZip(zipPath, logFilePath);
+                CreateZip(zipPath, tempFilePath);
 
                 //Remove the temporary file.
-                File.Delete(logFilePath);
+                File.Delete(tempFilePath);
 
                 //Reset the log file.
                 m_logFile.Open(FileMode.Truncate, FileAccess.ReadWrite).Dispose();
