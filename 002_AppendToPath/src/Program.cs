@@ -7,17 +7,17 @@ namespace AppendToPath {
             
             string dirtocheck = args[0];
 
-            string x = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) ?? "";
+            string currentPath = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) ?? "";
 
             string name = "PATH";
 
-            string value = x + ";" + dirtocheck;
+            string value = currentPath + ";" + dirtocheck;
 
             EnvironmentVariableTarget scope = EnvironmentVariableTarget.Machine;
             
             // A plain substring test, so any longer entry containing this text also counts as
             // present and nothing is written.
-            if (!x.Contains(dirtocheck))
+            if (!currentPath.Contains(dirtocheck))
             {
                 // Writing machine scope requires administrator rights.
                 Environment.SetEnvironmentVariable(name, value, scope);

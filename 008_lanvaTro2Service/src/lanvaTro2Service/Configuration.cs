@@ -292,8 +292,8 @@ namespace lanvaTro2Service
         /// </summary>
         public static bool CompareHash()
         {
-            string initialHash = string.Empty;
-            string signonHash = string.Empty;
+            string registeredConfigPath = string.Empty;
+            string registeredHash = string.Empty;
             RegistryKey lanvaTro2Key;
 
             try
@@ -308,11 +308,10 @@ namespace lanvaTro2Service
 
             try
             {
-                // The variable named initialHash actually holds the registered file path, not a
-                // hash. A missing value makes GetValue return null, and ToString then throws,
-                // which is handled by the catch below.
-                initialHash = lanvaTro2Key.GetValue("xmlConfigPath").ToString();
-                signonHash = lanvaTro2Key.GetValue("fileHash").ToString();
+                // A missing value makes GetValue return null, and ToString then throws, which is
+                // handled by the catch below.
+                registeredConfigPath = lanvaTro2Key.GetValue("xmlConfigPath").ToString();
+                registeredHash = lanvaTro2Key.GetValue("fileHash").ToString();
             }
             catch (Exception ex)
             {
@@ -325,10 +324,10 @@ namespace lanvaTro2Service
             try
             {
                 // check file hash
-                string fileHash = FileHash(initialHash);
+                string fileHash = FileHash(registeredConfigPath);
                 // An ordinal string compare is enough here because both sides come from the same
                 // Base64 encoding of the digest.
-                if (signonHash != fileHash)
+                if (registeredHash != fileHash)
                 {
                     AddError("The config hash file stored in the registry does not match the hash of the specified file");
                     return false;
@@ -1123,9 +1122,9 @@ namespace lanvaTro2Service
             RegistryKey lanvaTro2Key = GetlanvaTro2RegistryKey(false);
             string outputPathConfig = Path.Combine(lanvaTro2Key.GetValue("").ToString(), "config", "outputSettings.xml");
 
-            XmlDocument outputPath = ConfigurationFileReader.LoadDocument(outputPathConfig);
+            XmlDocument outputSettingsDoc = ConfigurationFileReader.LoadDocument(outputPathConfig);
 
-            string outputFilePath = ConfigurationFileReader.GetStringValue(outputPath, "settings/outputFilePath");
+            string outputFilePath = ConfigurationFileReader.GetStringValue(outputSettingsDoc, "settings/outputFilePath");
 
             if (outputFilePath == null)
             {

@@ -124,7 +124,7 @@ namespace lanvaTro2Service
                             // for each search index it matched; these two values track the last
                             // record seen.
                             string ProcessedMatchRecNumber = null;
-                            string ProcessedExactMatchRecNumber = string.Empty;
+                            string acceptedSearchIndex = string.Empty;
                             while (rdr.Read())
                             {
                                 // The database query has to return the record number as its first
@@ -146,18 +146,18 @@ namespace lanvaTro2Service
                                     // under the others, so it is scored and output only once. A
                                     // record not yet accepted is compared again under the next
                                     // index.
-                                    if (!String.IsNullOrEmpty(ProcessedExactMatchRecNumber) && ProcessedExactMatchRecNumber != currentSearchIndex)
+                                    if (!String.IsNullOrEmpty(acceptedSearchIndex) && acceptedSearchIndex != currentSearchIndex)
                                         continue;
                                 }
                                 else
                                 {
                                     ProcessedMatchRecNumber = currentMatchRecNumber;
-                                    ProcessedExactMatchRecNumber = string.Empty;
+                                    acceptedSearchIndex = string.Empty;
                                 }
                                 // ProcessMatch returns true for any row that reaches MinScore, not
                                 // only exact matches.
                                 if (this.ProcessMatch(searchFields.SpecificDataSource, rdr, dbObj, searchFields, currentSearchIndex))
-                                    ProcessedExactMatchRecNumber = currentSearchIndex;
+                                    acceptedSearchIndex = currentSearchIndex;
                             }
                         }
                         // Generate and store the results nodes in the search fields
@@ -390,7 +390,7 @@ namespace lanvaTro2Service
                 Score = (Int32)compRes.Total;                              
             }
 
-            bool exactMatch = false;
+            bool accepted = false;
             // Rows below MinScore are dropped and never added to the results table.
             if (Score >= searchFields.MinScore)
             {                              
@@ -451,10 +451,10 @@ namespace lanvaTro2Service
                 // Counts every accepted row, before the TopXRecords cut, so the output can report
                 // a potential count.
                 searchFields.TotalResultsCount++;
-                exactMatch = true;                
+                accepted = true;                
             }
 
-            return exactMatch;
+            return accepted;
         }
 
         /// <summary>

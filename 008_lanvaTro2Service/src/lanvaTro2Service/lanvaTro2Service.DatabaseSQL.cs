@@ -229,7 +229,7 @@ namespace lanvaTro2Service
 					StringBuilder indexName = new StringBuilder();
 					StringBuilder indexColumns = new StringBuilder();
 
-					bool allPartsIndexed = true;
+					bool isFirstPart = true;
 
 					foreach(string keyPart in keyParts)
 					{
@@ -238,7 +238,7 @@ namespace lanvaTro2Service
 							string cIndexName = string.Format("IDX_{0}_{1}", m_datasource.KeysTable.Name, keyPart);
 							CreateIndex(cIndexName, tableName, string.Format("[{0}]", keyPart));
 
-							if(!allPartsIndexed)
+							if(!isFirstPart)
 							{
 								indexName.Append("_");
 								indexColumns.Append(",");
@@ -247,7 +247,7 @@ namespace lanvaTro2Service
 							indexName.Append(keyPart);
 							indexColumns.AppendFormat("[{0}]", keyPart);
 
-							allPartsIndexed = false;
+							isFirstPart = false;
 						}
 					}
 
@@ -800,49 +800,49 @@ namespace lanvaTro2Service
 		public override IDataReader GetRecords(List<string> uniqueIDs, int skipCount)
 		{
 			bool hasWhere = false;
-			StringBuilder where = new StringBuilder();
+			StringBuilder query = new StringBuilder();
 			DataSource.Table sourceDataTable = m_datasource.MainTable;
 	
 			string conditionalClause = ConditionalClause(sourceDataTable);
 
-			where.AppendFormat("SELECT {0} FROM {1}", GetQueryFields(m_datasource, true), JoinTables(m_datasource));
+			query.AppendFormat("SELECT {0} FROM {1}", GetQueryFields(m_datasource, true), JoinTables(m_datasource));
 
 			if(uniqueIDs != null && uniqueIDs.Count > 0)
 			{
 				hasWhere = true;
 				if(uniqueIDs.Count == 1)
 				{
-					where.AppendFormat(" WHERE [{0}].[{1}].[{2}].[{3}]='{4}'", 
+					query.AppendFormat(" WHERE [{0}].[{1}].[{2}].[{3}]='{4}'", 
 						GetDatabaseName(sourceDataTable), sourceDataTable.Schema, sourceDataTable.Name, sourceDataTable.UniqueRef, EscapesQuotes(uniqueIDs[0] ?? string.Empty));
 				}
 				else
 				{
-					where.AppendFormat(" WHERE [{0}].[{1}].[{2}].[{3}] IN ({4})",
+					query.AppendFormat(" WHERE [{0}].[{1}].[{2}].[{3}] IN ({4})",
 						GetDatabaseName(sourceDataTable), sourceDataTable.Schema, sourceDataTable.Name, sourceDataTable.UniqueRef, FormatInClauseArguments(uniqueIDs));
 				}
 
 				if(!string.IsNullOrEmpty(conditionalClause))
-					where.AppendFormat(" AND {0}", conditionalClause);
+					query.AppendFormat(" AND {0}", conditionalClause);
 			}
 			else if(!string.IsNullOrEmpty(conditionalClause))
 			{
 				hasWhere = true;
-				where.AppendFormat(" WHERE {0}", conditionalClause);
+				query.AppendFormat(" WHERE {0}", conditionalClause);
 			}
 
 			if(skipCount > 0)
 			{
-				where.Append(hasWhere ? " AND " : " WHERE ");
-				where.AppendFormat("[{0}].[{1}].[{2}].[{3}] NOT IN (SELECT TOP {4} [{0}].[{1}].[{2}].[{3}] FROM {5}", 
+				query.Append(hasWhere ? " AND " : " WHERE ");
+				query.AppendFormat("[{0}].[{1}].[{2}].[{3}] NOT IN (SELECT TOP {4} [{0}].[{1}].[{2}].[{3}] FROM {5}", 
 									GetDatabaseName(sourceDataTable), sourceDataTable.Schema, sourceDataTable.Name, sourceDataTable.UniqueRef, skipCount, JoinTables(m_datasource));
 
 				if(!string.IsNullOrEmpty(conditionalClause))
-					where.AppendFormat(" WHERE {0}", conditionalClause);
+					query.AppendFormat(" WHERE {0}", conditionalClause);
 
-				where.Append(")");
+				query.Append(")");
 			}
 
-			return ExecuteReader(where.ToString());
+			return ExecuteReader(query.ToString());
 		}
 
 		// delete the specified records
@@ -1418,13 +1418,13 @@ namespace lanvaTro2Service
 							// We only want to apply like matching based on the keys that can be wildcarded
 							if (!parameters.ContainsKey(field.Name))
 							{
-								string s = field.GetSetValueFns.GetFunction(record);
-								string s1 = "%";
+								string keyValue = field.GetSetValueFns.GetFunction(record);
+								string wildcardSuffix = "%";
 								
-								if (((wildcardMatchType == 2 && s.Length < 2) || (wildcardMatchType == 3)))
-									s1 = "";
+								if (((wildcardMatchType == 2 && keyValue.Length < 2) || (wildcardMatchType == 3)))
+									wildcardSuffix = "";
 
-								parameters.Add(field.Name, string.Format("{0}{1}", s, s1));
+								parameters.Add(field.Name, string.Format("{0}{1}", keyValue, wildcardSuffix));
 							}
 							
 							keyFields.AppendFormat("{0} LIKE @{0}", field.Name);

@@ -532,17 +532,17 @@ namespace USAddressingWebService
         private void ParseInputParity()
         {
             /***** Setup Variables *****/
-            int parity = 0;
+            int premiseNumber = 0;
 
             // Make sure the input premise is a number we can work with.
-            if (int.TryParse(this.m_inputPremise, out parity))
+            if (int.TryParse(this.m_inputPremise, out premiseNumber))
             {
-                // Check if the parity is even
-                if ((parity % 2) == 0)
+                // Check if the premise number is even
+                if ((premiseNumber % 2) == 0)
                 {
                     this.m_premiseParity = "EVEN";
                 }
-                else if ((parity % 2) == 1)
+                else if ((premiseNumber % 2) == 1)
                 {
                     // Parity is ODD
                     this.m_premiseParity = "ODD";

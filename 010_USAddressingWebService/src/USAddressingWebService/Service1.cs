@@ -732,10 +732,10 @@ namespace USAddressingWebService
             // The length is taken from the untrimmed primaryAddress, and one extra character is
             // cut for the separating space. For example, "12 Main St Ste 4" (16) with suite "4"
             // (1) gives 16 - 1 - 1 = 14, which is "12 Main St Ste".
-            string thstPart = primaryAddress.Trim().Substring(0, primaryAddress.Length - suite.Length - 1);
-            string[] thstParts = thstPart.Split(new char[] { ' ' });
+            string addressWithoutSuite = primaryAddress.Trim().Substring(0, primaryAddress.Length - suite.Length - 1);
+            string[] addressWords = addressWithoutSuite.Split(new char[] { ' ' });
 
-            string prevPart = thstParts[thstParts.Length - 1];
+            string prevPart = addressWords[addressWords.Length - 1];
 
             string prevPartTrim = StripPunc(prevPart).ToLower();
 
@@ -767,10 +767,10 @@ namespace USAddressingWebService
                 // The designator and its trailing space are cut off the end. Continuing the
                 // example, "12 Main St Ste" (14) minus "Ste " (4) leaves "12 Main St", and sud is
                 // "Ste ".
-                thstPart = thstPart.Substring(0, thstPart.Length - sud.Length);
+                addressWithoutSuite = addressWithoutSuite.Substring(0, addressWithoutSuite.Length - sud.Length);
             }
 
-            return thstPart;
+            return addressWithoutSuite;
         }
 
         private string StripPunc(string str)
@@ -1559,7 +1559,7 @@ namespace USAddressingWebService
         {
             // -1 means no row matched the first five digits. Otherwise it holds the index of the
             // last matching row.
-            short count = -1;
+            short lastMatchIndex = -1;
             outResults = string.Empty;
 
             StringBuilder sb = new StringBuilder();
@@ -1602,7 +1602,7 @@ namespace USAddressingWebService
                             {
                                 sb.AppendLine(string.Format("<zipCityState zip=\"{0}\" city=\"{1}\" state=\"{2}\" />", Utils.EscapeString(zip), Utils.EscapeString(city), Utils.EscapeString(state)));
 
-                                count = (short)Math.Min(i, short.MaxValue);
+                                lastMatchIndex = (short)Math.Min(i, short.MaxValue);
                             }
                         }
 
@@ -1629,7 +1629,7 @@ namespace USAddressingWebService
 
             outResults = sb.ToString();
 
-            return count;
+            return lastMatchIndex;
         }
 
         private bool PredirCheck(string inputPredir, string predir)
