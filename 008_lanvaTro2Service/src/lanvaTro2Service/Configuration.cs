@@ -440,8 +440,7 @@ namespace lanvaTro2Service
         public static Database DatabaseObject(DataSource ds)
         {
             Database db;
-            DataSource.DatabaseType dbType = ds.DatabaseServer;
-            if (dbType == DataSource.DatabaseType.sqlserver)
+            if (ds.DatabaseServer == DataSource.DatabaseType.sqlserver)
             {
                 db = new DatabaseSQL(ds);
             }
@@ -563,8 +562,7 @@ namespace lanvaTro2Service
             m_batchDatasource.MiapiSettingsPath = ConfigurationFileReader.GetStringAttributeValue(settingsNode, "matchitapisettingspath", "value");
             m_batchDatasource.MaxClusterSize = ConfigurationFileReader.GetOptionalIntegerAttributeValue(settingsNode, "maxclustersize", "value", 200);
 
-            double minScoreThreshold = Convert.ToDouble(ConfigurationFileReader.GetOptionalStringAttributeValue(settingsNode, "minimumscorethreshold", "value", "0.7"));
-            m_batchDatasource.MinimumScoreThreshold = minScoreThreshold;
+            m_batchDatasource.MinimumScoreThreshold = Convert.ToDouble(ConfigurationFileReader.GetOptionalStringAttributeValue(settingsNode, "minimumscorethreshold", "value", "0.7"));
 
             DataSource.LikeMatchingSettings likeMatchingConfig;
             likeMatchingConfig.Enabled = ConfigurationFileReader.GetOptionalBooleanAttributeValue(settingsNode, "likematching/enabled", "value", true).Value;

@@ -336,8 +336,7 @@ namespace lanvaTro2Service
         /// </summary>
         protected virtual string EscapesQuotes(string s)
         {
-            string result = s.Replace("'", "''");
-            return result;
+            return s.Replace("'", "''");
         }
         
     }

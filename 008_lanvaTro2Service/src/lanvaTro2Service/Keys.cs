@@ -443,13 +443,13 @@ namespace lanvaTro2Service
 
 				// Returns -5 when the record has no keys and 1 on success.
 				if (!dbObj.KeysExist(uniqueID))
-					return -5;
+					return (int)Configuration.ResultCodes.KeysDontExist;
 
 				List<string> uniqueIDs = new List<string>();
 				uniqueIDs.Add(uniqueID);
 
 				dbObj.DeleteKeys(uniqueIDs);
-				return 1;
+				return (int)KeyErrorCode.ok;
 			}
 		}
 
@@ -462,7 +462,7 @@ namespace lanvaTro2Service
 				dbObj.Connect();
 				// Returns -4 when keys already exist, so an insert never duplicates them.
 				if (dbObj.KeysExist(uniqueID))
-					return -4;
+					return (int)Configuration.ResultCodes.KeysAlreadyExist;
 
 				using (Record record = new Record(ds.Engine))
 				{
@@ -477,7 +477,7 @@ namespace lanvaTro2Service
 						}
 					}
 				}
-				return 1;
+				return (int)KeyErrorCode.ok;
 			}
 		}
 
@@ -489,13 +489,13 @@ namespace lanvaTro2Service
 			{
 				dbObj.Connect();
 				if (!dbObj.KeysExist(uniqueID))
-					return -5;
+					return (int)Configuration.ResultCodes.KeysDontExist;
 
 				// UpdateKeys opens its own connection to check existence first, and each of these
 				// calls opens another.
 				DeleteKeys(uniqueID, datasourceID);
 				InsertKeys(uniqueID, datasourceID);
-				return 1;
+				return (int)KeyErrorCode.ok;
 			}
 		}
 
@@ -581,7 +581,7 @@ namespace lanvaTro2Service
 				BulkGenerateKeys(initialGenSources_list, ref errorRecordsFlag);
 			}
 
-			return 1;
+			return (int)KeyErrorCode.ok;
 		}
 
 		public void GenerateSingleKeys(Record record, String uniqueID, String datasourceID)

@@ -108,8 +108,7 @@ namespace lanvaTro2Service
               // Results are appended in datasource order, whatever order the threads finish in.
               for (int i = 0; i < arrSize; i++)
               {
-                  Search s = searchArray[i];
-                  results.Append(s.SearchResult);
+                  results.Append(searchArray[i].SearchResult);
               }
             }
             catch (Exception e)

@@ -98,7 +98,6 @@ namespace lanvaTro2Service
             int qStart = Environment.TickCount;                                    
             using (SearchFields searchFields = new SearchFields(InputData))
             {
-                string XMLReturnVal;
                 try
                 {                  
                     if (!Configuration.Status)
@@ -192,9 +191,7 @@ namespace lanvaTro2Service
 
                 // Characters that XML 1.0 forbids are removed from the whole document, failures
                 // included, so clients can still parse the reply.
-                XMLReturnVal = XMLValidation(searchFields.SearchResults); 
-                                
-                return XMLReturnVal;           
+                return XMLValidation(searchFields.SearchResults);
             }
             
         }

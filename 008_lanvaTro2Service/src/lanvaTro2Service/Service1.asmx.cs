@@ -279,8 +279,7 @@ namespace lanvaTro2Service
                 using (Database db = Configuration.DatabaseObject(dataSource))
                 {
                     db.Connect();
-                    int kc = db.KeysCount(dataSource.KeysTable);
-                    if (kc > 0)
+                    if (db.KeysCount(dataSource.KeysTable) > 0)
                     {
                         result.Add(dataSource.DataSourceID);
                     }

@@ -169,8 +169,7 @@ namespace USAddressingWebService
                         // These options are applied once to the server before the session is
                         // opened. Changing them later needs a fresh server, except OutputCasing,
                         // which LoqateSearch resets on each call.
-                        Dictionary<string, string> options = DetermineOptions();
-                        foreach (KeyValuePair<string, string> option in options)
+                        foreach (KeyValuePair<string, string> option in DetermineOptions())
                         {
                             m_srv.setOption(option.Key, option.Value);
                         }
