@@ -383,7 +383,7 @@ namespace lanvaTro2Service
             // Tight fields are chosen only when the mask equals exactly 2, meaning the single
             // component whose flag value is 2 is the only one assigned so far. The getters called
             // inside this Apply add their bits only after the test.
-            Apply(m_scoreComponentsAssigned == 2);
+            Apply(m_scoreComponentsAssigned == ScoreComponents.OrganizationMask);
 		}
 
 		public void Apply(bool applyTightCompanyFields)
@@ -617,7 +617,7 @@ namespace lanvaTro2Service
 		public CompareResults Compare(Record record)
 		{
             // Determine if tight compare should be used
-            bool useTight = (m_scoreComponentsAssigned & record.Engine.DataSource.FieldMappings.ScoreComponents) == 2;
+            bool useTight = (m_scoreComponentsAssigned & record.Engine.DataSource.FieldMappings.ScoreComponents) == ScoreComponents.OrganizationMask;
 
             // Both records are re-applied with the same choice so that the two m_record objects
             // carry the same DataFlags and NormalizedOrganization variant before the engine

@@ -466,7 +466,7 @@ namespace lanvaTro2Service
             string matchNodes = null;
             
             // Always use contact sort column (if no first name for the person, then organization used for sorting, followed by lastname)
-            string sortCols = (sFields.Record1.ScoreComponentsAssigned & sFields.SpecificDataSource.FieldMappings.ScoreComponents) == 2 ? "Organization" : "LastName, FirstNames, MiddleNames";
+            string sortCols = (sFields.Record1.ScoreComponentsAssigned & sFields.SpecificDataSource.FieldMappings.ScoreComponents) == ScoreComponents.OrganizationMask ? "Organization" : "LastName, FirstNames, MiddleNames";
             // sort by unique, exact, then fuzzy matches, followed by surname
             DataRow[] drarray = sFields.FinalResultsTable.Select(string.Format("Score >= {0}", sFields.MinScore.ToString()), string.Format("Score DESC, {0}", sortCols));
 
