@@ -138,14 +138,14 @@ namespace valsaDex
                                     Translation t = new Translation();
 
                                     //Add field definitions.
-                                    t.CountryCode = translation.Attributes[0].Value.ToString();
+                                    t.CountryCode = translation.Attributes[0].Value;
                                     // Attributes are read by position, not name: country code,
                                     // field, Loqate value, converted value. A translation element
                                     // with fewer than four attributes throws and stops loading at
                                     // that point.
-                                    t.Field = translation.Attributes[1].Value.ToString();
-                                    t.LoqateValue = translation.Attributes[2].Value.ToString();
-                                    t.ConvertedValue = translation.Attributes[3].Value.ToString();
+                                    t.Field = translation.Attributes[1].Value;
+                                    t.LoqateValue = translation.Attributes[2].Value;
+                                    t.ConvertedValue = translation.Attributes[3].Value;
 
                                     Translations.Add(t);
                                 }
@@ -193,9 +193,6 @@ namespace valsaDex
         /// </summary>
         private ProcessResult TranslateResult(ProcessResult result, Translation translation)
         {
-            string convertedFormattedString = "";
-            string dataValue;
-
             foreach (ProcessResultItem resultItem in result.ResultItems)
             {
                 // Example: a rule with CountryCode "GB" applies only to items whose ISO3166_2 is
@@ -203,20 +200,15 @@ namespace valsaDex
                 if (translation.CountryCode.Trim() == "" ||
                      resultItem.ISO3166_2.Value.Trim() == translation.CountryCode.Trim())
                 {
-                    dataValue = resultItem.GetFieldValue(translation.Field);
-
                     // Plain substring replacement of every occurrence, not a whole-value match.
                     // Example: LoqateValue "St" with ConvertedValue "Street" turns "St Johns" into
                     // "Street Johns", and also changes the "St" inside a longer word.
-                    convertedFormattedString
-                        = dataValue.ToString().Replace(
-                                                       translation.LoqateValue,
-                                                       translation.ConvertedValue
-                                                       );
-
                     resultItem.SetFieldValue(
                                              translation.Field,
-                                             convertedFormattedString
+                                             resultItem.GetFieldValue(translation.Field).Replace(
+                                                       translation.LoqateValue,
+                                                       translation.ConvertedValue
+                                                       )
                                     );
                 }
             }

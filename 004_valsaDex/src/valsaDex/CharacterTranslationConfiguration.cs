@@ -108,12 +108,12 @@ namespace valsaDex
                                     // text to find, second its replacement and third the country
                                     // list, so their order in the file matters and an element with
                                     // fewer than three attributes throws, ending the load.
-                                    translation.In = translationElement.Attributes[0].Value.ToString();
-                                    translation.Out = translationElement.Attributes[1].Value.ToString();
+                                    translation.In = translationElement.Attributes[0].Value;
+                                    translation.Out = translationElement.Attributes[1].Value;
                                     // Spaces are removed from the country list so that it matches
                                     // country names with their spaces removed, e.g. "United
                                     // Kingdom | France" becomes "UnitedKingdom|France".
-                                    translation.Countries = translationElement.Attributes[2].Value.ToString().Replace(" ", "");
+                                    translation.Countries = translationElement.Attributes[2].Value.Replace(" ", "");
                                     Translations.Add(translation);
                                 }
                                 // Loading stops after the first translations element; any later

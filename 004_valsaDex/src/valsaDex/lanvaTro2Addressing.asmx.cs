@@ -26,8 +26,7 @@ namespace valsaDex
         {
             try
             {
-                int handle = Connections.Initialize(dataset, ipAddress, account, client);
-                return string.Format("<initialize><success>true</success><handle>{0}</handle></initialize>", handle);
+                return string.Format("<initialize><success>true</success><handle>{0}</handle></initialize>", Connections.Initialize(dataset, ipAddress, account, client));
             }
             catch (System.Exception ex)
             {
@@ -80,8 +79,7 @@ namespace valsaDex
             xml.AppendFormat("<{0}><success>true</success><address>", root);
             foreach (KeyValuePair<string, string> field in results)
             {
-                string name = field.Key.ToLower();
-                xml.AppendFormat("<{0}>{1}</{0}>", name, Utils.EscapeString(field.Value));
+                xml.AppendFormat("<{0}>{1}</{0}>", field.Key.ToLower(), Utils.EscapeString(field.Value));
             }
             xml.AppendFormat("</address></{0}>", root);
             return xml.ToString();
