@@ -732,14 +732,8 @@ namespace Rentatia
                 // A null or empty data array yields a null list, which _FreePointerList then
                 // skips.
                 if (data != null && data.Length > 0)
-                {
-                    psData = (sbyte**)Module1.HeapAlloc(hHeap,
-                        8u /* HEAP_ZERO_MEMORY */,
-                        (uint)(where.Length * sizeof(sbyte**)));
-                    if (psData != null)
-                        for (int i = 0; i < data.Length && i < where.Length; i++)
-                            psData[i] = (sbyte*)_StringToByteArray(connection, data[i]);
-                }
+                    System.Array.Resize(ref data, where.Length);
+                psData = _StringArrayToPointerList(connection, hHeap, data);
             }
             // All three lists must stay allocated until McSearch returns, so they are freed only
             // after the hits have been converted.
