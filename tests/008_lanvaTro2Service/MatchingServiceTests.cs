@@ -12,6 +12,12 @@ using Xunit;
 
 namespace Tests.MatchingService
 {
+    /// <summary>The IIS configurators' tests write and delete the same registry key, so these run on their own.</summary>
+    [CollectionDefinition("matching service", DisableParallelization = true)]
+    public class MatchingServiceCollection
+    {
+    }
+
     /// <summary>
     /// The matching service as its host calls it, over the sample configuration installed the way
     /// start.sh installs it. No SQL Server runs here, so loading ends at the connection test.
@@ -55,7 +61,7 @@ namespace Tests.MatchingService
         {
             Service1.ServiceError = null;
             Service1 service = new Service1();
-            service.EnableService(false);
+            service.EnableService(false, AdminPassword);
             service.LoadConfiguration(SampleConfig, AdminPassword);
             return service;
         }
@@ -128,6 +134,14 @@ namespace Tests.MatchingService
             Assert.Equal("There is an error with one of your connection for the datasource Accounts", errors[1]);
             Assert.DoesNotContain(errors, e => e.Contains("Engine") || e.Contains("weightings") || e.Contains("field mappings"));
             Assert.Equal(9, service.GetOutputFields().Count);
+
+            // A comment among an input's match keys is skipped, and the batch wildcard usage is read from its value.
+            string matchKeys = Path.Combine(s_install, "config", "matchKeySettings.xml");
+            File.WriteAllText(matchKeys, File.ReadAllText(matchKeys).Replace("<normalkey key1=\"mkNameKey\" />", "<!-- by name alone --><normalkey key1=\"mkNameKey\" />"));
+            File.WriteAllText(SampleConfig, File.ReadAllText(SampleConfig).Replace("</settings>\n  </batchdatasource>", "<likematching><wildcardusage value=\"2\" /></likematching></settings>\n  </batchdatasource>"));
+            Assert.False(service.LoadConfiguration(SampleConfig, AdminPassword));
+            Assert.Equal("There is an error with one of your connection for the datasource Contacts", service.ConfigurationErrorList()[0]);
+            Assert.Equal(2, lanvaTro2Service.Configuration.BatchDatasource.LikeMatchingConfig.WildcardUsage);
         }
 
         [Fact]
@@ -137,12 +151,16 @@ namespace Tests.MatchingService
             Assert.False(service.IsServiceEnabled());
             try
             {
-                service.EnableService(true);
+                // Without the administrative password the switch is refused.
+                service.EnableService(true, new Encryptor().Encrypt("guess"));
+                Assert.False(service.IsServiceEnabled());
+                Assert.Equal("Invalid administrative password supplied!", service.GetLastError());
+                service.EnableService(true, AdminPassword);
                 Assert.True(service.IsServiceEnabled());
             }
             finally
             {
-                service.EnableService(false);
+                service.EnableService(false, AdminPassword);
             }
             Assert.False(service.IsServiceEnabled());
         }
@@ -202,7 +220,7 @@ namespace Tests.MatchingService
             Service1 service = LoadSample();
             try
             {
-                service.EnableService(true);
+                service.EnableService(true, AdminPassword);
                 XmlDocument results = new XmlDocument();
                 results.LoadXml(service.FindRecords("<contact firstnames='John' lastname='Smith' postcode='RG1 2AB' />"));
 
@@ -225,7 +243,7 @@ namespace Tests.MatchingService
             }
             finally
             {
-                service.EnableService(false);
+                service.EnableService(false, AdminPassword);
             }
             // A delete that fails before the database answers says why, as a search does.
             Assert.Contains("<warning>Configuration Status Inactive</warning>", service.DeleteRecords("<contact specificdatasourcenumber='0' uniquerefs='1,2' />"));

@@ -26,7 +26,7 @@ namespace Tests.MatchingService
             Service1.ServiceError = null;
             Service1 service = new Service1();
             service.LoadConfiguration(s_config, MatchingServiceTests.AdminPassword);
-            service.EnableService(enabled);
+            service.EnableService(enabled, MatchingServiceTests.AdminPassword);
         }
 
         private static Record Person(string uniqueRef, string firstNames, string lastName, string postcode)
@@ -90,7 +90,7 @@ namespace Tests.MatchingService
             }
             finally
             {
-                new Service1().EnableService(false);
+                new Service1().EnableService(false, MatchingServiceTests.AdminPassword);
             }
         }
     }

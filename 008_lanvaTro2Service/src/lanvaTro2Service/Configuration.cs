@@ -567,10 +567,7 @@ namespace lanvaTro2Service
             DataSource.LikeMatchingSettings likeMatchingConfig;
             likeMatchingConfig.Enabled = ConfigurationFileReader.GetOptionalBooleanAttributeValue(settingsNode, "likematching/enabled", "value", true).Value;
             likeMatchingConfig.MinLength = ConfigurationFileReader.GetOptionalIntegerAttributeValue(settingsNode, "likematching/minlength", "value", 3);
-            // This overload is passed no "value" attribute name, unlike minlength above and the
-            // data source version. The wildcard usage is therefore read differently from the same
-            // setting for live data sources.
-            likeMatchingConfig.WildcardUsage = ConfigurationFileReader.GetOptionalIntegerAttributeValue(settingsNode, "likematching/wildcardusage", 1);
+            likeMatchingConfig.WildcardUsage = ConfigurationFileReader.GetOptionalIntegerAttributeValue(settingsNode, "likematching/wildcardusage", "value", 1);
             m_batchDatasource.LikeMatchingConfig = likeMatchingConfig;
 
             // get the data source score details
@@ -1025,6 +1022,9 @@ namespace lanvaTro2Service
             // for each child node (normalkey or exactkey)
             foreach (XmlNode keyNode in inputNode)
             {
+                if (keyNode.NodeType != XmlNodeType.Element)
+                    continue;
+
                 DataSource.Key key;
                 // reset the keys
                 key.Keys = string.Empty;

@@ -140,8 +140,13 @@ namespace lanvaTro2Service
 		//			Public web service method to enable or disable the service
 		//
 		[WebMethod]
-        public void EnableService(bool status)
+        public void EnableService(bool status, String encryptedAdminPassword)
 		{
+			if (!ValidateAdminPassword(encryptedAdminPassword))
+			{
+				s_lasterror = "Invalid administrative password supplied!";
+				return;
+			}
 			if (status)
 				Initialise();
 			Configuration.Status = status;
