@@ -102,6 +102,8 @@ namespace Tests.corelib
             table.Columns.Add(new StringColumn("Name", 50, ColumnOptions.AllowNulls));
             Assert.Equal("dbo", table.Schema);
             Assert.Equal("CREATE TABLE [dbo].[Towns] ([Id] INT NOT NULL PRIMARY KEY IDENTITY,[Name] NVARCHAR(50) NULL)", table.MakeSql());
+            table.Columns.Add(new StringColumn("Code", "VARCHAR", 10, "Latin1_General_CI_AS", ColumnOptions.None));
+            Assert.EndsWith(",[Code] VARCHAR(10) COLLATE Latin1_General_CI_AS NOT NULL)", table.MakeSql());
             table.Columns.Add(new UnknownColumn("Odd", "GEOGRAPHY"));
             Assert.Throws<DataException>(() => table.MakeSql());
         }

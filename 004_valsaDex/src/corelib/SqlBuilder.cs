@@ -214,10 +214,13 @@ namespace corelib
         /// <param name="identity">
         /// Whether the column is an identity column
         /// </param>
+        /// <param name="collation">
+        /// The collation of a string column, or null for the database default
+        /// </param>
         /// <returns>
         /// An instance of <see cref="T:SqlBuilder"/>
         /// </returns>
-        public SqlBuilder AppendColumnAndType(string columnName, string dataType, int dataWidth, int precision, int radix, int scale, bool allowNulls, bool primaryKey, bool identity)
+        public SqlBuilder AppendColumnAndType(string columnName, string dataType, int dataWidth, int precision, int radix, int scale, bool allowNulls, bool primaryKey, bool identity, string collation = null)
         {
             m_clear = false;
             AppendColumn(columnName);
@@ -233,6 +236,8 @@ namespace corelib
                 m_sb.Append("(MAX)");
             else if (dataWidth >= 1)
                 m_sb.Append("(").Append(dataWidth).Append(")");
+            if (!string.IsNullOrEmpty(collation))
+                m_sb.Append(" COLLATE ").Append(collation);
             if (!allowNulls)
                 m_sb.Append(" NOT");
 

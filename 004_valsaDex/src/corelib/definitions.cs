@@ -394,7 +394,7 @@ public abstract class ColumnDefinition
    public void AppendSql(SqlBuilder sb)
    {
       sb.AppendColumnAndType(m_name, m_type, m_width, m_precision, m_radix, m_scale,
-         AllowNulls, PrimaryKey, Identity);
+         AllowNulls, PrimaryKey, Identity, m_collation);
    }
 }
 
