@@ -242,15 +242,20 @@ namespace valsaDex
                 }
             }
             /// <summary>
-            /// Throws on a null value; ProperCase is the only helper here that checks for null or
-            /// empty input.
+            /// A null value is returned as it is, as ProperCase does.
             /// </summary>
             private string UpperCase(string val)
             {
+                if (String.IsNullOrEmpty(val))
+                    return val;
+
                 return val.ToUpper();
             }
             private string LowerCase(string val)
             {
+                if (String.IsNullOrEmpty(val))
+                    return val;
+
                 return val.ToLower();
             }
         #endregion
