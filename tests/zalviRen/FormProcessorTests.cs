@@ -246,6 +246,7 @@ namespace Tests.zalviRen
         {
             SearchResults first = new SearchResults();
             Assert.True(first.LoadResults(FormProcessorTests.SearchReply, 0));
+            Assert.Equal("1", first.ResultCode);
             Assert.Equal("2", first.ResultCount);
             Assert.Equal("20", first.ElapsedTime);
             Assert.Equal("John O'Neil", first.ProcessedInput["FullName"]);

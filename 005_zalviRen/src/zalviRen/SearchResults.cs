@@ -90,6 +90,7 @@ namespace zalviRen
         private void AssignResults(XmlNode results)
         {
             XmlNode resultCodeNode = results.SelectSingleNode("resultcode");
+            m_resultCode = resultCodeNode.InnerText;
             XmlNode countNode = results.SelectSingleNode("count");
             m_resultCount = countNode.InnerText;
 
