@@ -108,6 +108,8 @@ namespace Tests.USAddressingWebService
             string xml = service.TypeDownCityStateXML("york", "New York");
             Assert.Contains("<citystatedata city=\"YORKSHIRE\" state=\"NY\" /><citystatedata city=\"NEW YORK\" state=\"NY\" />", xml.Replace(Environment.NewLine, ""));
             Assert.Contains("<error>Multiple States (", service.TypeDownCityStateXML("", "new"));
+            // A city alone is looked up in every state, not only in the state searched before.
+            Assert.Contains("<citystatedata city=\"SPRINGFIELD\" state=\"IL\" />", service.TypeDownCityStateXML("spring", ""));
         }
 
         [Fact]

@@ -380,16 +380,18 @@ namespace USAddressingWebService
                 for (int i = 0; i < count; i++)
                 {
                     string city = m_res.getField((uint)i, "Locality");
+                    // With no state given, every state's rows come back, each with its own state.
+                    string cityState = string.IsNullOrEmpty(state) ? m_res.getField((uint)i, "AdministrativeArea") : state;
 
                     // The key "City:ST" collapses the many address rows from one city into a
                     // single entry, for example every row for Austin, TX gives one "Austin:TX".
-                    string key = string.Format("{0}:{1}", city, state);
+                    string key = string.Format("{0}:{1}", city, cityState);
 
                     if (!m_cityStateCollection.ContainsKey(key))
                     {
                         CityStateinfo csi;
                         csi.city = city;
-                        csi.state = state;
+                        csi.state = cityState;
 
                         m_cityStateCollection.Add(key, csi);
                     }
@@ -1793,6 +1795,7 @@ namespace USAddressingWebService
                         }
                         else
                         {
+                            InitialiseCityStateCollection(cleanState);
                             IOrderedEnumerable<CityStateinfo> startsWithCity = from csi in m_cityStateCollection.Values.Cast<CityStateinfo>() where csi.city.ToLower().StartsWith(City.ToLower()) orderby csi.city select csi;
                             IOrderedEnumerable<CityStateinfo> containsCity = from csi in m_cityStateCollection.Values.Cast<CityStateinfo>() where csi.city.ToLower().Contains(string.Format(" {0}", City.ToLower())) orderby csi.city select csi;
 
